@@ -1,0 +1,12 @@
+namespace Contracts
+{
+    /// <summary>
+    /// Blank is zero, so an unassigned PageColor reads as Blank.
+    /// </summary>
+    public enum PageColor
+    {
+        Blank,
+        BlackAndWhite,
+        Color
+    }
+}

@@ -1,0 +1,12 @@
+namespace Contracts
+{
+    /// <summary>
+    /// Unknown is last, so the default value is Client, not Unknown.
+    /// </summary>
+    public enum SpoolerMode
+    {
+        Client,
+        Server,
+        Unknown
+    }
+}

@@ -1,0 +1,15 @@
+namespace Contracts
+{
+    /// <summary>
+    /// Unset is zero, so an unassigned Stapling means no staple choice.
+    /// </summary>
+    public enum Stapling
+    {
+        Unset,
+        TopLeftOneStaple,
+        TopRightOneStaple,
+        TopTwoStaples,
+        LeftTwoStaples,
+        RightTwoStaples
+    }
+}

@@ -1,0 +1,11 @@
+namespace IppCore.Printers.Attributes
+{
+    /// <summary>
+    /// Keyword values for how copies of documents within a job are ordered.
+    /// </summary>
+    public class MultipleDocumentHandling
+    {
+        public readonly string SeparateDocumentsColatedcopies = "separate-documents-collated-copies";
+        public readonly string SeparateDocumentsUnColatedcopies = "separate-documents-uncollated-copies";
+    }
+}
