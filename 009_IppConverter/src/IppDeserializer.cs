@@ -82,7 +82,7 @@ namespace IppConverter
 
             // Each call to ParseAttributeGroup returns the first tag after its group, so the loop
             // goes from one group to the next until end-of-attributes.
-            while (tag != IppTag.EndOfAttributes)
+            while (tag != IppTag.EndOfAttributesTag)
             {
                 if (IsAttributeGroup(tag))
                 {
@@ -129,11 +129,11 @@ namespace IppConverter
 
         private static OperationId ParseOperationId(byte[] header)
         {
-            // The 16-bit value is read from bytes 2 to 3; an unknown operation becomes None
+            // The 16-bit value is read from bytes 2 to 3; an unknown operation becomes UnsupportedOperation
             // instead of an error.
             var operationId = EndianParser.ParseShort16BigEndian(header, 2);
             if (!Enum.IsDefined(typeof(OperationId), operationId))
-                return OperationId.None;
+                return OperationId.UnsupportedOperation;
 
             return (OperationId) operationId;
         }
@@ -141,10 +141,10 @@ namespace IppConverter
         private static StatusCode ParseStatusCode(byte[] header)
         {
             var statusCode = EndianParser.ParseShort16BigEndian(header, 2);
-            // An unknown status code becomes InternalError, so a caller cannot tell it apart from
+            // An unknown status code becomes ServerErrorInternalError, so a caller cannot tell it apart from
             // a real internal error.
             if (!Enum.IsDefined(typeof(StatusCode), statusCode))
-                return StatusCode.InternalError;
+                return StatusCode.ServerErrorInternalError;
             return (StatusCode) statusCode;
         }
 
@@ -163,11 +163,11 @@ namespace IppConverter
         {
             switch (tag)
             {
-                case IppTag.Operation:
-                case IppTag.Job:
-                case IppTag.EndOfAttributes:
-                case IppTag.Printer:
-                case IppTag.Unsupported:
+                case IppTag.OperationAttributesTag:
+                case IppTag.JobAttributesTag:
+                case IppTag.EndOfAttributesTag:
+                case IppTag.PrinterAttributesTag:
+                case IppTag.UnsupportedAttributesTag:
                 case IppTag.EvenNUmberSeparator:
                     return true;
                 default:
@@ -309,7 +309,7 @@ namespace IppConverter
                 var attribute = ParseAttribute(stream, tag);
                 // Inside a collection every member must start with memberAttrName, whose value
                 // holds the member name; the tag after it gives the member's type.
-                if (attribute.Tag == IppTag.MemberName)
+                if (attribute.Tag == IppTag.MemberAttrName)
                 {
                     tag = GetNextTag(stream);
                     if (tag == IppTag.BegCollection)
@@ -357,7 +357,7 @@ namespace IppConverter
     {
         /// <summary>
         /// The error kinds carried by IppConverterException; UnknownOperationId is not raised here,
-        /// as unknown ids become OperationId.None.
+        /// as unknown ids become OperationId.UnsupportedOperation.
         /// </summary>
         UnknownTag,
         MoreSameAttributeGroups,

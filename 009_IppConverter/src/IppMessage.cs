@@ -56,9 +56,9 @@ namespace IppConverter
             {
                 // Returns null when the group is absent, whereas the setter adds it or replaces
                 // it.
-                return IppGroups.ContainsKey(IppTag.Operation) ? IppGroups[IppTag.Operation] : null;
+                return IppGroups.ContainsKey(IppTag.OperationAttributesTag) ? IppGroups[IppTag.OperationAttributesTag] : null;
             }
-            set { IppGroups[IppTag.Operation] = value; }
+            set { IppGroups[IppTag.OperationAttributesTag] = value; }
         }
 
         /// <summary>
@@ -68,9 +68,9 @@ namespace IppConverter
         {
             get
             {
-                return IppGroups.ContainsKey(IppTag.Printer) ? IppGroups[IppTag.Printer] : null;
+                return IppGroups.ContainsKey(IppTag.PrinterAttributesTag) ? IppGroups[IppTag.PrinterAttributesTag] : null;
             }
-            set { IppGroups[IppTag.Printer] = value; }
+            set { IppGroups[IppTag.PrinterAttributesTag] = value; }
         }
 
         /// <summary>
@@ -80,9 +80,9 @@ namespace IppConverter
         {
             get
             {
-                return IppGroups.ContainsKey(IppTag.Job) ? IppGroups[IppTag.Job] : null;
+                return IppGroups.ContainsKey(IppTag.JobAttributesTag) ? IppGroups[IppTag.JobAttributesTag] : null;
             }
-            set { IppGroups[IppTag.Job] = value; }
+            set { IppGroups[IppTag.JobAttributesTag] = value; }
         }
 
         /// <summary>
@@ -92,9 +92,9 @@ namespace IppConverter
         {
             get
             {
-                return IppGroups.ContainsKey(IppTag.Unsupported) ? IppGroups[IppTag.Unsupported] : null;
+                return IppGroups.ContainsKey(IppTag.UnsupportedAttributesTag) ? IppGroups[IppTag.UnsupportedAttributesTag] : null;
             }
-            set { IppGroups[IppTag.Unsupported] = value; }
+            set { IppGroups[IppTag.UnsupportedAttributesTag] = value; }
         }
 
 

@@ -48,7 +48,7 @@ namespace IppConverter
                 WriteIppCollestionsToStream(group.Collections, output, true);
             }
 
-            output.WriteByte((byte)IppTag.EndOfAttributes);
+            output.WriteByte((byte)IppTag.EndOfAttributesTag);
         }
 
         private static void CheckValidResponseHeader(IppMessage ipp)
@@ -178,7 +178,7 @@ namespace IppConverter
         {
             // Inner collections are named through a memberAttrName value followed by an unnamed
             // begCollection, the form ParseAttributeCollection reads back.
-            var attrMemberName = new IppAttribute(IppTag.MemberName, "",
+            var attrMemberName = new IppAttribute(IppTag.MemberAttrName, "",
                 new List<byte[]> {Encoding.UTF8.GetBytes(ippCollection.Name)});
             WriteIppAttributeToStream(attrMemberName, output);
 
@@ -194,7 +194,7 @@ namespace IppConverter
             // value under an empty name.
             foreach (var attribute in attributes)
             {
-                var memberAttrName = new IppAttribute(IppTag.MemberName, "",
+                var memberAttrName = new IppAttribute(IppTag.MemberAttrName, "",
                     new List<byte[]> { Encoding.UTF8.GetBytes(attribute.Name) });
                 newAttributes.Add(memberAttrName);
                 var ippAttribute = new IppAttribute(attribute.Tag, "", attribute.Values);

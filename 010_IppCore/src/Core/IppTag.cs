@@ -9,6 +9,11 @@ namespace IppCore.Core
     public enum IppTag : byte
     {
         //delimiters
+        /// <summary>
+        /// 0x00 is no group of its own; IppConverter's deserializer also reads tag bytes it does
+        /// not know as this separator.
+        /// </summary>
+        EvenNUmberSeparator = 0x00,
         OperationAttributesTag = 0x01,
         /// <summary>
         /// Group delimiter tags from 0x00 to 0x0F start an attribute group. EndOfAttributesTag ends

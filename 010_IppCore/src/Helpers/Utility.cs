@@ -104,7 +104,7 @@ namespace IppCore.Helpers
             return first.Concat(second).ToArray();
         }
 
-        public static byte[][] ConvertToByte(IList<string> values)
+        public static byte[][] ConvertToByte(this IList<string> values)
         {
             if (values == null)
             {
@@ -116,7 +116,7 @@ namespace IppCore.Helpers
             return values.Select(v => Encoding.UTF8.GetBytes(v)).ToArray();
         }
 
-        public static byte[][] ConvertToByte(IEnumerable<string> values)
+        public static byte[][] ConvertToByte(this IEnumerable<string> values)
         {
             if (values == null)
             {
@@ -129,7 +129,7 @@ namespace IppCore.Helpers
         /// <summary>
         /// A null sequence makes ToList throw here, before the IList overload can check for null.
         /// </summary>
-        public static byte[][] ConvertToByte(IEnumerable<int> values)
+        public static byte[][] ConvertToByte(this IEnumerable<int> values)
         {
             return ConvertToByte(values.ToList());
         }
@@ -138,7 +138,7 @@ namespace IppCore.Helpers
         /// <summary>
         /// Each int becomes its own 4-byte big-endian array.
         /// </summary>
-        public static byte[][] ConvertToByte(IList<int> values)
+        public static byte[][] ConvertToByte(this IList<int> values)
         {
             if (values == null)
             {
@@ -157,7 +157,7 @@ namespace IppCore.Helpers
             return values.Select(EndianParser.ConvertShort16ToBigEndian).ToArray();
         }
 
-        public static byte[][] ConvertToByte(IList<byte[]> values)
+        public static byte[][] ConvertToByte(this IList<byte[]> values)
         {
             if (values == null)
             {
@@ -180,7 +180,7 @@ namespace IppCore.Helpers
         /// Item1 is the lower bound and Item2 the upper. A null tuple throws
         /// NullReferenceException.
         /// </summary>
-        public static byte[] ConvertToByte(Tuple<int, int> values)
+        public static byte[] ConvertToByte(this Tuple<int, int> values)
         {
             return ConvertRangeToByte(values.Item1, values.Item2);
         }
@@ -195,7 +195,7 @@ namespace IppCore.Helpers
         /// <summary>
         /// A boolean value is one octet, 0x01 for true and 0x00 for false.
         /// </summary>
-        public static byte[] ConvertToByte(bool expression)
+        public static byte[] ConvertToByte(this bool expression)
         {
             return expression
                 ? new byte[] { 0x01 }
@@ -206,7 +206,7 @@ namespace IppCore.Helpers
         /// The copy's members are shared with the source because it is a shallow copy. Only Name
         /// differs, so changing nested data in one changes it in the other.
         /// </summary>
-        public static IppCollection CopyCollectionChangeName(IppCollection source, string name)
+        public static IppCollection CopyCollectionChangeName(this IppCollection source, string name)
         {
             if (source == null)
             {

@@ -35,27 +35,27 @@ namespace IppCore.Jobs
     {
       get
       {
-        return new IppAttribute(IppTag.integer, "job-id",
+        return new IppAttribute(IppTag.Integer, "job-id",
           Utility.ConvertToByte(new int[] { JobId }));
       }
     }
-    public IppAttribute JobUriAttribute { get { return new IppAttribute(IppTag.uri, "job-uri", Utility.ConvertToByte(new string[] { JobUri })); } }
-    public IppAttribute JobNameAttribute { get { return new IppAttribute(IppTag.name_withoutLanguage, "job-name", Utility.ConvertToByte(new string[] { JobName })); } }
+    public IppAttribute JobUriAttribute { get { return new IppAttribute(IppTag.Uri, "job-uri", Utility.ConvertToByte(new string[] { JobUri })); } }
+    public IppAttribute JobNameAttribute { get { return new IppAttribute(IppTag.NameWithoutLanguage, "job-name", Utility.ConvertToByte(new string[] { JobName })); } }
     /// <summary>
     /// The JobImpressions value is not sent; this goes out as no_value with a single empty value.
     /// </summary>
-    public IppAttribute JobImpressionsAttribute { get { return new IppAttribute(IppTag.no_value, "job-impressions", new byte[][] { new byte[] { } }); } }
-    public IppAttribute JobImpressionsCompletedAttribute { get { return new IppAttribute(IppTag.no_value, "job-impressions-completed", new byte[][] { new byte[] { } }); } }
-    public IppAttribute JobOriginatingUsernameAttribute { get { return new IppAttribute(IppTag.name_withoutLanguage, "job-originating-user-name", Utility.ConvertToByte(new string[] { JobOriginatingUsername })); } }
-    public IppAttribute JobStateAttribute { get { return new IppAttribute(IppTag.enum_, "job-state", Utility.ConvertToByte(new int[] { (int)JobState })); } }
-    public IppAttribute JobStateReasonsAttribute { get { return new IppAttribute(IppTag.keyword, "job-state-reasons", Utility.ConvertToByte(new string[] { JobStateReasons })); } }
-    public IppAttribute TimeAtCreationAttribute { get { return new IppAttribute(IppTag.integer, "time-at-creation", Utility.ConvertToByte(new int[] { TimeAtCreation })); } }
-    public IppAttribute TimeAtProcessingAttribute { get { return new IppAttribute(IppTag.integer, "time-at-processing", Utility.ConvertToByte(new int[] { TimeAtProcessing })); } }
-    public IppAttribute TimeAtCompletedAttribute { get { return new IppAttribute(IppTag.integer, "time-at-completed", Utility.ConvertToByte(new int[] { TimeAtCompleted })); } }
-    public IppAttribute JobPrinterUpTimeAttribute { get { return new IppAttribute(IppTag.integer, "job-printer-up-time", Utility.ConvertToByte(new int[] { JobPrinterUpTime })); } }
-    public IppAttribute JobPrinterUriAttribute { get { return new IppAttribute(IppTag.uri, "job-printer-uri", Utility.ConvertToByte(new string[] { JobPrinterUri })); } }
-    public IppAttribute DocumentFormatAttribute { get { return new IppAttribute(IppTag.mimeMediaType, "document-format", Utility.ConvertToByte(new string[] { DocumentFormat })); } }
-    public IppAttribute JobUuidAttribute { get { return new IppAttribute(IppTag.uri, "job-uuid", Utility.ConvertToByte(new string[] { JobUuid })); } }
+    public IppAttribute JobImpressionsAttribute { get { return new IppAttribute(IppTag.NoValue, "job-impressions", new byte[][] { new byte[] { } }); } }
+    public IppAttribute JobImpressionsCompletedAttribute { get { return new IppAttribute(IppTag.NoValue, "job-impressions-completed", new byte[][] { new byte[] { } }); } }
+    public IppAttribute JobOriginatingUsernameAttribute { get { return new IppAttribute(IppTag.NameWithoutLanguage, "job-originating-user-name", Utility.ConvertToByte(new string[] { JobOriginatingUsername })); } }
+    public IppAttribute JobStateAttribute { get { return new IppAttribute(IppTag.Enum, "job-state", Utility.ConvertToByte(new int[] { (int)JobState })); } }
+    public IppAttribute JobStateReasonsAttribute { get { return new IppAttribute(IppTag.Keyword, "job-state-reasons", Utility.ConvertToByte(new string[] { JobStateReasons })); } }
+    public IppAttribute TimeAtCreationAttribute { get { return new IppAttribute(IppTag.Integer, "time-at-creation", Utility.ConvertToByte(new int[] { TimeAtCreation })); } }
+    public IppAttribute TimeAtProcessingAttribute { get { return new IppAttribute(IppTag.Integer, "time-at-processing", Utility.ConvertToByte(new int[] { TimeAtProcessing })); } }
+    public IppAttribute TimeAtCompletedAttribute { get { return new IppAttribute(IppTag.Integer, "time-at-completed", Utility.ConvertToByte(new int[] { TimeAtCompleted })); } }
+    public IppAttribute JobPrinterUpTimeAttribute { get { return new IppAttribute(IppTag.Integer, "job-printer-up-time", Utility.ConvertToByte(new int[] { JobPrinterUpTime })); } }
+    public IppAttribute JobPrinterUriAttribute { get { return new IppAttribute(IppTag.Uri, "job-printer-uri", Utility.ConvertToByte(new string[] { JobPrinterUri })); } }
+    public IppAttribute DocumentFormatAttribute { get { return new IppAttribute(IppTag.MimeMediaType, "document-format", Utility.ConvertToByte(new string[] { DocumentFormat })); } }
+    public IppAttribute JobUuidAttribute { get { return new IppAttribute(IppTag.Uri, "job-uuid", Utility.ConvertToByte(new string[] { JobUuid })); } }
 
     /// <summary>
     /// Attributes stays null until this runs and holds the values at that moment; later property

@@ -276,7 +276,7 @@ namespace IppCore.Printers
         /// they are encoded through the string conversion and then sent as opaque octets.
         /// </summary>
         public IppAttribute PrinterInputTrayAttribute =>
-               new IppAttribute(IppTag.Octetstring, "printer-input-tray", new[] { PrinterInputTray }.ConvertToByte());
+               new IppAttribute(IppTag.OctetString, "printer-input-tray", new[] { PrinterInputTray }.ConvertToByte());
 
         public IppAttribute MediaTypeSupportedAttribute =>
                new IppAttribute(IppTag.Keyword, "media-type-supported", new[] { MediaTypeSupported }.ConvertToByte());
@@ -455,7 +455,7 @@ namespace IppCore.Printers
             new IppAttribute(IppTag.Uri, "printer-more-info", new[] { PrinterMoreInfo }.ConvertToByte());
 
         public IppAttribute PrinterOutputTrayAttribute =>
-            new IppAttribute(IppTag.Octetstring, "printer-output-tray", new[] { PrinterOutputTray }.ConvertToByte());
+            new IppAttribute(IppTag.OctetString, "printer-output-tray", new[] { PrinterOutputTray }.ConvertToByte());
 
         public IppAttribute PrinterResolutionDefaultAttribute =>
                new IppAttribute(IppTag.Resolution, "printer-resolution-default", new[] { PrinterResolutionDefault.GetResolutionAsBytes() });
@@ -493,7 +493,7 @@ namespace IppCore.Printers
         /// octet-string value, in sequence order.
         /// </summary>
         public IppAttribute PrinterFirmwareVersionAttribute =>
-               new IppAttribute(IppTag.Octetstring, "printer-firmware-version", PrinterFirmwareVersion.ToList().ConvertToByte());
+               new IppAttribute(IppTag.OctetString, "printer-firmware-version", PrinterFirmwareVersion.ToList().ConvertToByte());
 
         public IppAttribute PrinterIconsAttribute =>
                new IppAttribute(IppTag.Uri, "printer-icons", PrinterIcons.ConvertToByte());

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IppCore.Common.Collections;
 using IppCore.Core;
 using IppCore.Helpers;
 
