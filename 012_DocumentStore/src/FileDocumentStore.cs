@@ -155,7 +155,7 @@ namespace DocumentStore
         public DocumentInfo GetDocumentInfo(string documentPath)
         {
             var fileInfo = new FileInfo(pathProvider.GetValidPath(documentPath));
-            return new DocumentInfo(fileInfo.CreationTimeUtc, fileInfo.LastWriteTimeUtc, fileInfo.Length);
+            return new DocumentInfo(fileInfo.CreationTimeUtc, fileInfo.LastWriteTimeUtc, fileInfo.Exists ? fileInfo.Length : 0);
         }
 
         public async Task<bool> Delete(string documentPath)
