@@ -53,6 +53,7 @@ namespace DesktopInterfaceUtils
             logger.Debug($@"Launching Desktop Interface from executable [{executablePath}], with [{configuration.UiLaunchAttempts}] attempts and timeout [{configuration.UiLaunchAttemptTimeout:g}] for each attempt per interactive session.");        
 
             var interactiveSessions = processLauncher.GetInteractiveSessions();
+            var discoveredSessions = interactiveSessions;
             // Keeps one session per username, so a user signed in to several sessions gets the
             // client launched in only the first one listed.
             interactiveSessions = interactiveSessions
@@ -107,7 +108,7 @@ namespace DesktopInterfaceUtils
             {
                 // Closes the explorer token of every session, including those skipped, even when a
                 // launch throws; the sessions must not be used after this.
-                interactiveSessions.ForEach(s => s.Dispose());
+                discoveredSessions.ForEach(s => s.Dispose());
             }
 
             stopWatch.Stop();
