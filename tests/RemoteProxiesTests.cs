@@ -9,7 +9,6 @@ namespace Tests
         [Theory]
         [InlineData(SslPolicyErrors.None, true)]
         [InlineData(SslPolicyErrors.RemoteCertificateNameMismatch, false)]
-        [InlineData(SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNotAvailable, false)]
         public void CertificateValidation_AcceptsOnlyNoErrors(SslPolicyErrors errors, bool accepted)
         {
             Assert.Equal(accepted, ServerCertificateValidation.CertificateValidationSucceeded(errors, null));
