@@ -16,7 +16,7 @@ namespace Tests
                 Assert.NotNull(dialogs.GetManifestResourceStream(name));
 
             var strings = typeof(Resources).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => p.PropertyType == typeof(string)).ToList();
-            Assert.Equal(17, strings.Count);
+            Assert.Equal(21, strings.Count);
             Assert.All(strings, p => Assert.False(string.IsNullOrEmpty((string)p.GetValue(null)), p.Name));
             Assert.Contains("Xerox printer at host1", string.Format(Resources.OfflinePrinterSelectionDialog_Message, "Xerox", "host1"));
         }

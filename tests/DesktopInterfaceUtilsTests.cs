@@ -54,12 +54,10 @@ namespace Tests
             public void Dispose() => Disposed = true;
         }
 
-        private class Settings : IConfiguration
+        private static IConfiguration Settings() => new ServiceSettings(new Dictionary<string, string>
         {
-            public int UiLaunchAttempts => 3;
-            public TimeSpan UiLaunchAttemptTimeout => TimeSpan.FromMilliseconds(300);
-            public int UiLaunchCheckInterval => 3600;
-        }
+            ["UiLaunchAttempts"] = "3", ["UiLaunchAttemptTimeout"] = "00:00:00.3", ["UiLaunchCheckInterval"] = "3600"
+        });
 
         /// <summary>Starts the desktop program by adding its user to the tracker from the launch numbered connectOnLaunch on.</summary>
         private class ProcessLauncher : IWindowsProcessLauncher
@@ -93,7 +91,7 @@ namespace Tests
         private readonly DesktopInterfaceTracker tracker = new DesktopInterfaceTracker();
 
         private WindowsDesktopInterfaceLauncher Launcher(ProcessLauncher processes) =>
-            new WindowsDesktopInterfaceLauncher(processes, tracker, new Settings());
+            new WindowsDesktopInterfaceLauncher(processes, tracker, Settings());
 
         [Fact]
         public async Task LaunchesOncePerUntrackedUser_AndDisposesEverySession()
@@ -134,7 +132,7 @@ namespace Tests
         {
             var processes = new WindowsProcessLauncher();
             Assert.Empty(processes.GetInteractiveSessions());
-            await new WindowsDesktopInterfaceLauncher(processes, tracker, new Settings()).LaunchDesktopInterfaces("ui.exe");
+            await new WindowsDesktopInterfaceLauncher(processes, tracker, Settings()).LaunchDesktopInterfaces("ui.exe");
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace Tests
         public void LogInfo_AnswersInItsDocumentedForm()
         {
             Assert.Matches(@"^CpuPercentage=\[(N/A|\d+\.\d\d)\], MemoryMB=\[(N/A|\d+\.\d\d)\], HeapMemoryMB=\[\d+\.\d\d\]$",
-                Performance.LogInfo());
+                Common.Performance.LogInfo());
         }
     }
 }

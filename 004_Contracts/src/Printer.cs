@@ -8,5 +8,7 @@ namespace Contracts
         public PrinterVendor Vendor { get; set; }
 
         public string HostName { get; set; }
+
+        public bool IsAvailable { get; set; } = true;
     }
 }

@@ -12,5 +12,13 @@ namespace Common
         {
             return await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(false) == task;
         }
+
+        /// <summary>
+        /// True when the task ends before the other one (or both have ended already).
+        /// </summary>
+        public static async Task<bool> Before(this Task task, Task other)
+        {
+            return await Task.WhenAny(task, other).ConfigureAwait(false) == task;
+        }
     }
 }

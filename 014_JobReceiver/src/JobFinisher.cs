@@ -327,19 +327,19 @@ namespace JobReceiver
 				}
 
 				printResult = await printer.Print(printRequest, false).ConfigureAwait(false);
-				if (printResult.ResultCode == ResultCode.Printed)
+				if (printResult.ResultCode == ResultCode.Success)
 				{
 					logger.Info($"Offline print of request [{printRequest}] was successfull.");
 					return true;
 				}
 
-				if (printResult.ResultCode == ResultCode.Cancelled)
+				if (printResult.ResultCode == ResultCode.CancelledByUser)
 				{
 					logger.Info($"Offline print of request [{printRequest}] was cancelled.");
 					return false;
 				}
 
-				if (printResult.ResultCode == ResultCode.Error)
+				if (printResult.ResultCode == ResultCode.Failure)
 				{
 					logger.Warn($"Offline print failed, request [{printRequest}]. Job is kept in job store for another reprint.");
 				}
@@ -351,7 +351,7 @@ namespace JobReceiver
 				unavailablePrinters.Add(printRequest.Printer);
 				logger.Debug($"Adding printer [{printRequest.Printer}] among unavailable in offline mode.");
 			}
-			while (printResult.ResultCode == ResultCode.RetryElsewhere);
+			while (printResult.ResultCode == ResultCode.PrinterNotAvailable);
 			return false;
 		}
 	}

@@ -107,7 +107,7 @@ namespace JobReceiver
                 // PCL prefix matched but a UEL sequence appears anywhere.
                 if (jobData.StartsWith("%!PS")) languages.Add(JobLanguage.PostScript);
                 else if (jobData.StartsWith("%PDF-")) languages.Add(JobLanguage.PDF);
-                else if (jobData.StartsWith("\x1B%-12345X\x1BE") || jobData.StartsWith("\x1BE")) languages.Add(JobLanguage.PCL);
+                else if (jobData.StartsWith("\x1B%-12345X\u001BE") || jobData.StartsWith("\u001BE")) languages.Add(JobLanguage.PCL);
                 else if (jobData.Contains("\x1B%-12345X")) DetectPjlLanguages(languages, jobData, defaultLanguage);
 
                 // XCPT is added on top of whatever was found, so a job can carry two languages

@@ -194,7 +194,7 @@ namespace JobReceiver
             if (!pendingJobProcessings.TryAdd(jobProcessing.JobId, jobProcessing.Processing))
             {
                 //Job is already in processing of RunRecovery. Wait for finish and return result
-                return await jobProcessing.Processing.ConfigureAwait(false);
+                return await (pendingJobProcessings.TryGetValue(jobProcessing.JobId, out var firstProcessing) ? (Task<bool>)firstProcessing : Task.FromResult(true)).ConfigureAwait(false);
             }
 
             await jobProcessingSemaphore.WaitAsync().ConfigureAwait(false);
@@ -424,7 +424,7 @@ namespace JobReceiver
         {
             // The default title is the generic rejection text with the configured brand inserted.
             title = title ?? Resources.TrayNotification_IncomingJobRejected_Title.ReplaceProductName(configuration.Brand);
-            userInteraction.Notify(jobInfo.ReceivedUserName, title, message, NotificationType.ERROR);
+            userInteraction.Notify(jobInfo.ReceivedUserName, title, message, NotificationType.Error);
             jobStore.DeleteJob(jobInfo.Id);
         }
         

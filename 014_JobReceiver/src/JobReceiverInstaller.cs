@@ -1,7 +1,6 @@
 using Castle.Facilities.TypedFactory;
 using Castle.MicroKernel.Registration;
 using DesktopInterfaceUtils;
-using JobReceiver.NativeApi.Windows;
 using JobReceiver.PrintQueues;
 using RemoteProxies;
 
@@ -67,7 +66,6 @@ namespace JobReceiver
             container.Register(Component.For<IJobRecovery>().ImplementedBy<JobRecovery>());
             container.Register(Component.For<IJobFinisher>().ImplementedBy<JobFinisher>());
 
-            container.Register(Component.For<IUiUpdater>().ImplementedBy<WindowsUiUpdater>());
             container.Register(Component.For<IJobTransferSender>().ImplementedBy<JobTransferSender>());
 
             // The controller is registered as a concrete type and made transient, so each HTTP

@@ -24,8 +24,8 @@ namespace JobReceiver
 		private Process parserProcess;
 		private BinaryWriter parserInput;
 
-		private readonly List<KeyValuePair<string, List<Page>>> pages = new List<KeyValuePair<string, List<Page>>>();
-		private int pageCount;
+		internal readonly List<KeyValuePair<string, List<Page>>> pages = new List<KeyValuePair<string, List<Page>>>();
+		internal int pageCount;
 		private PageRange inputPageRange;
 		private int currentParsedPage;
 		private bool forceBwInPjl;

@@ -96,7 +96,7 @@ namespace JobReceiver
                 foreach (Page page in paperFormat.Value)
                 {
                     isDuplex |= page.IsDuplex;
-                    isColor |= page.Color == PageColor.COLOR;
+                    isColor |= page.Color == PageColor.Color;
                     // A duplex page counts as half a sheet. For example, 3 duplex pages give 1.5,
                     // which rounds up to 2 sheets.
                     numberOfSheets += page.IsDuplex ? 0.5 : 1;
@@ -115,7 +115,7 @@ namespace JobReceiver
                     colorCoverage = null;
                     // Without parser colour information, the page is treated as colour unless
                     // ForceBw is set.
-                    pageColor = jobInfo.FinishingOptions?.ForceBw == true ? PageColor.BW : PageColor.COLOR;
+                    pageColor = jobInfo.FinishingOptions?.ForceBw == true ? PageColor.BlackAndWhite : PageColor.Color;
                 }
 
                 PaperSize paperSize = new PaperSize(paperFormat.Value[0].PaperWidth, paperFormat.Value[0].PaperHeight);

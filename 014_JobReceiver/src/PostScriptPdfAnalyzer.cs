@@ -115,7 +115,7 @@ namespace JobReceiver
                 // cancels a parsed duplex unless Side itself reports duplex.
                 copiesCount = jobInfo.FinishingOptions.CopiesCount ?? copiesCount;
                 isDuplex = jobInfo.FinishingOptions.Side.IsDuplex() ||
-                                (isDuplex && jobInfo.FinishingOptions.Side != SideFinishingOption.TwoSidedShortEdge);
+                                (isDuplex && jobInfo.FinishingOptions.Side != SideFinishingOption.DuplexShortEdge);
                 // ForceBw can only turn a job B/W, never back to colour.
                 isBWMarker = isBWMarker || jobInfo.FinishingOptions.ForceBw;
             }
@@ -151,7 +151,7 @@ namespace JobReceiver
                             new System.Collections.Generic.List<PageGroup>()
                             {
                                     new PageGroup(
-                                        isBWMarker ? PageColor.BW : PageColor.Color,
+                                        isBWMarker ? PageColor.BlackAndWhite : PageColor.Color,
                                         pageGroup.Count,
                                         new ColorCoverage(0, 0, 0, 0, 0, 0))
                             }
@@ -214,7 +214,7 @@ namespace JobReceiver
             var lastPaperFormat = paperFormats.Last();
             lastPaperFormat.PageGroups.Add(
                     new PageGroup(
-                        isBw ? PageColor.BW : PageColor.Color,
+                        isBw ? PageColor.BlackAndWhite : PageColor.Color,
                         pagesPerFormat.Count,
                         new ColorCoverage(0, 0, 0, 0, 0, 0)));
 

@@ -21,5 +21,30 @@ namespace Configuration
         /// Seconds between two checks of the desktop programs.
         /// </summary>
         int UiLaunchCheckInterval { get; }
+
+        /// <summary>
+        /// The product name put into messages for the user.
+        /// </summary>
+        string Brand { get; }
+
+        /// <summary>
+        /// Bytes read or written at once when job data is copied.
+        /// </summary>
+        int BufferSize { get; }
+
+        /// <summary>
+        /// Whether a crash also writes the process's memory figures to the log.
+        /// </summary>
+        bool DumpMemoryOnCrash { get; }
+
+        /// <summary>
+        /// This spooler's id at the management server.
+        /// </summary>
+        string SpoolerId { get; }
+
+        /// <summary>
+        /// The resolution a job's first page is kept at as its preview.
+        /// </summary>
+        Resolution PreviewResolution { get; }
     }
 }

@@ -197,5 +197,41 @@ namespace Localization.Properties {
                 return ResourceManager.GetString("OfflinePrinterSelectionDialog_Message", resourceCulture);
             }
         }
+
+        /// <summary>
+        ///   Looks up a localized string similar to The job could not be processed and was discarded..
+        /// </summary>
+        public static string TrayNotification_IncomingJobRejected_GeneralError_Message {
+            get {
+                return ResourceManager.GetString("TrayNotification_IncomingJobRejected_GeneralError_Message", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to The job was refused by the server and was discarded..
+        /// </summary>
+        public static string TrayNotification_IncomingJobRejected_RejectedByController_Message {
+            get {
+                return ResourceManager.GetString("TrayNotification_IncomingJobRejected_RejectedByController_Message", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to [ProductName]: job rejected.
+        /// </summary>
+        public static string TrayNotification_IncomingJobRejected_Title {
+            get {
+                return ResourceManager.GetString("TrayNotification_IncomingJobRejected_Title", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to A 3D job cannot be printed while the server cannot be reached..
+        /// </summary>
+        public static string TrayNotification_IncommingJobRejected_3DInOffline_Message {
+            get {
+                return ResourceManager.GetString("TrayNotification_IncommingJobRejected_3DInOffline_Message", resourceCulture);
+            }
+        }
     }
 }
