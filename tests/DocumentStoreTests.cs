@@ -88,6 +88,10 @@ namespace Tests
             Assert.Throws<SecurityException>(() => store.Open("../outside.job"));
             Assert.Throws<SecurityException>(() => store.ListDocuments("a/../../.."));
             await Assert.ThrowsAsync<SecurityException>(() => store.Delete("../outside.job"));
+            // This file system tells case apart: ../store is a sibling folder of Store.
+            var upperCaseStore = new FileDocumentStore(Path.Combine(root, "Store"), 4096);
+            Assert.True(upperCaseStore.Initialize());
+            Assert.Throws<SecurityException>(() => upperCaseStore.Create("../store/x.job"));
         }
 
         [Fact]

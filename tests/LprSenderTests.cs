@@ -110,7 +110,7 @@ namespace Tests
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            await Assert.ThrowsAnyAsync<Exception>(() => Send(port, new byte[] { 1 }));
+            await Assert.ThrowsAsync<SocketException>(() => Send(port, new byte[] { 1 }));
         }
     }
 }

@@ -1,4 +1,5 @@
-using Common;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -8,8 +9,9 @@ namespace Tests
         [Fact]
         public void LogInfo_AnswersInItsDocumentedForm()
         {
-            Assert.Matches(@"^CpuPercentage=\[(N/A|\d+\.\d\d)\], MemoryMB=\[(N/A|\d+\.\d\d)\], HeapMemoryMB=\[\d+\.\d\d\]$",
-                Common.Performance.LogInfo());
+            var info = Common.Performance.LogInfo();
+            Assert.Matches(@"^CpuPercentage=\[(N/A|\d+\.\d\d)\], MemoryMB=\[(N/A|\d+\.\d\d)\], HeapMemoryMB=\[\d+\.\d\d\]$", info);
+            Assert.True(double.Parse(Regex.Match(info, @"MemoryMB=\[([\d.]+)\]").Groups[1].Value, CultureInfo.InvariantCulture) > 0, info);
         }
     }
 }

@@ -34,8 +34,10 @@ namespace Common
         {
             try
             {
-                cpuCounter = new PerformanceCounter("Process", "% Processor Time", Process.GetCurrentProcess().ProcessName);
-                ramCounter = new PerformanceCounter("Process", "Private Bytes", Process.GetCurrentProcess().ProcessName);
+                // Mono names a process's counter instance by its process id, Windows by its name.
+                var instance = Type.GetType("Mono.Runtime") != null ? Process.GetCurrentProcess().Id.ToString() : Process.GetCurrentProcess().ProcessName;
+                cpuCounter = new PerformanceCounter("Process", "% Processor Time", instance);
+                ramCounter = new PerformanceCounter("Process", "Private Bytes", instance);
             }
             catch (Exception e)
             {

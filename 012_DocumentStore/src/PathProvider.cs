@@ -6,6 +6,10 @@ namespace DocumentStore
 {
     public class PathProvider
     {
+        /// <summary>
+        /// Names that differ only in case are one file only where the file system ignores case.
+        /// </summary>
+        private static readonly StringComparison pathComparison = FileSystemIgnoresCase() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         private string rootPath;
         private string fullRootPath;
 
@@ -21,7 +25,7 @@ namespace DocumentStore
             var fullPath = Path.GetFullPath(path);
             var rootWithSeparator = fullRootPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
-            if ((fullPath + Path.DirectorySeparatorChar).StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase) == false)
+            if ((fullPath + Path.DirectorySeparatorChar).StartsWith(rootWithSeparator, pathComparison) == false)
             {
                 //This check protects against directory traversal attack
                 throw new SecurityException($"Opening document [{relativePath}] outside root folder [{rootPath}] is not allowed");
@@ -34,6 +38,19 @@ namespace DocumentStore
         {
             rootPath = path;
             fullRootPath = Path.GetFullPath(path);
+        }
+
+        private static bool FileSystemIgnoresCase()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                return File.Exists(file.ToUpperInvariant()) && File.Exists(file.ToLowerInvariant());
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }

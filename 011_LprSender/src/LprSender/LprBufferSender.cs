@@ -101,9 +101,9 @@ namespace LprSender
                     (cancel.IsCanceled ? string.Empty : " Network operation timeout expired"));
             }
 
-            outputStream = tcpClient.GetStream();
             // Awaited after the race so a failed connect surfaces its own exception.
             await connect.ConfigureAwait(false);
+            outputStream = tcpClient.GetStream();
         }
 
 
