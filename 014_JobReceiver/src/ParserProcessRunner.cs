@@ -232,7 +232,7 @@ namespace JobReceiver
 			parserInput.Close();
 			logger.Debug("Waiting for Parser to exit.");
 			parserProcess.WaitForExit();
-			if (parserProcess.ExitCode < 0)
+			if (parserProcess.ExitCode != 0)
 			{
 				throw new ApplicationException($"Failed to analyze job. Parser did not finish correctly. Exit code: [{parserProcess.ExitCode}]." );
 			}
