@@ -14,7 +14,7 @@ namespace Tests
     {
         /// <summary>An LPD peer on 127.0.0.1 that records what it is sent and answers each command with a zero byte,
         /// or with a non-zero byte for the command whose index is failAt.</summary>
-        private class LprPeer
+        internal class LprPeer
         {
             private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             public readonly List<string> Commands = new List<string>();

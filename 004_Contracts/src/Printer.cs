@@ -9,6 +9,13 @@ namespace Contracts
 
         public string HostName { get; set; }
 
+        /// <summary>
+        /// The printer's LPD port and queue.
+        /// </summary>
+        public int Port { get; set; } = 515;
+
+        public string Queue { get; set; }
+
         public bool IsAvailable { get; set; } = true;
     }
 }

@@ -46,5 +46,15 @@ namespace Configuration
         /// The resolution a job's first page is kept at as its preview.
         /// </summary>
         Resolution PreviewResolution { get; }
+
+        /// <summary>
+        /// The management server's address, such as http://127.0.0.1:8085/.
+        /// </summary>
+        string ServerAddress { get; }
+
+        /// <summary>
+        /// How often an unreachable server is tried again.
+        /// </summary>
+        TimeSpan ServerCheckInterval { get; }
     }
 }

@@ -47,6 +47,8 @@ namespace Configuration
         public bool DumpMemoryOnCrash => Get(nameof(DumpMemoryOnCrash), false);
         public string SpoolerId => Get(nameof(SpoolerId), Environment.MachineName);
         public Resolution PreviewResolution => Get(nameof(PreviewResolution), Resolution.NoRendering);
+        public string ServerAddress => Get(nameof(ServerAddress), "http://127.0.0.1:8085/");
+        public TimeSpan ServerCheckInterval => Get(nameof(ServerCheckInterval), TimeSpan.FromSeconds(30));
 
         public bool IsServer => Get(nameof(IsServer), false);
         public int Port => Get(nameof(Port), 515);
