@@ -23,6 +23,11 @@ namespace Configuration
         int Port { get; }
         bool LegacyClientEnabled { get; }
         int LegacyClientPort { get; }
+
+        /// <summary>
+        /// The port a server takes jobs on over HTTP.
+        /// </summary>
+        int HttpPort { get; }
         string ListeningForJobsOnAddress { get; }
         int MaxParallelJobProcessing { get; }
         int BufferSize { get; }

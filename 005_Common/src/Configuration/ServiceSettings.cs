@@ -54,6 +54,7 @@ namespace Configuration
         public int Port => Get(nameof(Port), 515);
         public bool LegacyClientEnabled => Get(nameof(LegacyClientEnabled), false);
         public int LegacyClientPort => Get(nameof(LegacyClientPort), 9100);
+        public int HttpPort => Get(nameof(HttpPort), 8086);
         public string ListeningForJobsOnAddress => Get(nameof(ListeningForJobsOnAddress), "0.0.0.0");
         public int MaxParallelJobProcessing => Get(nameof(MaxParallelJobProcessing), 4);
         public JobLanguage DefaultJobLanguage => Get(nameof(DefaultJobLanguage), JobLanguage.PCL);
