@@ -76,7 +76,7 @@ namespace Tests
         [Fact]
         public async Task PclJob_IsCountedByTheParserWithItsPjlDuplexAndCopies()
         {
-            var jobInfo = await Analyze("\x1B%-12345X@PJL SET DUPLEX=ON\r\n@PJL SET COPIES=2\r\n@PJL ENTER LANGUAGE=PCL\r\n\x1BE\x1B&l27Ap1\fp2\fp3\f",
+            var jobInfo = await Analyze("\x1B%-12345X@PJL SET DUPLEX=ON\r\n@PJL SET COPIES=2\r\n@PJL ENTER LANGUAGE=PCL\r\n\u001BE\x1B&l27Ap1\fp2\fp3\f",
                 JobLanguage.PJL, JobLanguage.PCL);
 
             var properties = jobInfo.Properties;
@@ -136,7 +136,7 @@ namespace Tests
         [Fact]
         public async Task PclJob_GetsDefaultProperties()
         {
-            AssertDefaults(await Analyze("\x1BEp1\fp2\f", JobLanguage.PCL));
+            AssertDefaults(await Analyze("\u001BEp1\fp2\f", JobLanguage.PCL));
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Tests
 
     public class ServiceTests
     {
-        private const string pclJob = "\x1B%-12345X@PJL ENTER LANGUAGE=PCL\r\n\x1BEpage 1\fpage 2\fpage 3\f";
+        private const string pclJob = "\x1B%-12345X@PJL ENTER LANGUAGE=PCL\r\n\u001BEpage 1\fpage 2\fpage 3\f";
         private const string postScriptJob = "%!PS-Adobe-3.0\n%%Pages: 2\n%%Page: 1 1\nshowpage\n%%Page: 2 2\nshowpage\n%%EOF\n";
 
         private static string TicketOf(ManagementServerStandIn server, string title = "Report")

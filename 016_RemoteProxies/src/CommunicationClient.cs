@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -19,6 +20,14 @@ namespace RemoteProxies
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private static readonly HttpClient httpClient = new HttpClient();
+
+        /// <summary>
+        /// Headers of one connection, which a forwarded request does not carry on.
+        /// </summary>
+        private static readonly HashSet<string> connectionHeaders = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "Host", "Connection", "Content-Length", "Expect", "Transfer-Encoding"
+        };
         private readonly IConfiguration configuration;
 
         public CommunicationClient(IConfiguration configuration)
@@ -44,7 +53,7 @@ namespace RemoteProxies
                         request.Content.Headers.ContentEncoding.Add("gzip");
                     }
                 }
-                foreach (var header in headers ?? new Dictionary<string, string>())
+                foreach (var header in (headers ?? new Dictionary<string, string>()).Where(header => !connectionHeaders.Contains(header.Key)))
                 {
                     if (!request.Headers.TryAddWithoutValidation(header.Key, header.Value) && request.Content != null
                         && !request.Content.Headers.Contains(header.Key))

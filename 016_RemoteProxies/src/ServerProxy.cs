@@ -11,7 +11,7 @@ namespace RemoteProxies
 {
     /// <summary>
     /// The management server over the communication client. The server is offline while it cannot
-    /// be reached; it is checked again on a timer.
+    /// be reached (any answer reaches it); it is checked again on a timer.
     /// </summary>
     public class ServerProxy : IServerProxy
     {
@@ -51,14 +51,14 @@ namespace RemoteProxies
         public async Task<List<Printer>> LoadDevices()
         {
             var response = await communicationClient.TryRequest<object, List<Printer>>("Devices", null).ConfigureAwait(false);
-            SetOfflineMode(response.Status != HttpStatusCode.OK);
+            SetOfflineMode(response.Status == HttpStatusCode.ServiceUnavailable);
             return response.Status == HttpStatusCode.OK ? response.Data : null;
         }
 
         public async Task<AcceptJobResult> AcceptJob<T>(T ticket)
         {
             var response = await communicationClient.TryRequest<T, bool>("AcceptJob", ticket).ConfigureAwait(false);
-            SetOfflineMode(response.Status != HttpStatusCode.OK);
+            SetOfflineMode(response.Status == HttpStatusCode.ServiceUnavailable);
             return new AcceptJobResult { JobAccepted = response.Data, CommunicationFailed = response.Status != HttpStatusCode.OK };
         }
 
