@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Security;
 using System.Text;
 using System.Threading.Tasks;
@@ -42,6 +43,10 @@ namespace Tests
             Assert.Equal("job data", Encoding.UTF8.GetString(await store.Load("jobs/a.job")));
             Assert.Equal(8, store.GetDocumentInfo("jobs/a.job").Size);
             Assert.Throws<IOException>(() => store.Create("jobs/a.job"));
+
+            using (var stream = store.Create("jobs/a.job", overwrite: true))
+                stream.WriteByte((byte)'b');
+            Assert.Equal("b", Encoding.UTF8.GetString(await store.Load("jobs/a.job")));
         }
 
         [Fact]
@@ -49,6 +54,18 @@ namespace Tests
         {
             await store.Save("settings.bin", new List<string> { "a", "b" });
             Assert.Equal(new List<string> { "a", "b" }, await store.Load<List<string>>("settings.bin"));
+
+            // A document holding other types than the expected one is refused before any is made.
+            await store.Save("other.bin", new Version(1, 2));
+            await Assert.ThrowsAsync<SerializationException>(() => store.Load<List<string>>("other.bin"));
+        }
+
+        [Fact]
+        public void ExternalProcess_WithMoreOutputThanAPipeHolds_Succeeds()
+        {
+            var result = ExternalProcess.Run("/bin/sh", "-c \"yes | head -c 200000\"");
+            Assert.True(result.Success);
+            Assert.Equal(200000, result.StandardOutput.Length);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Common;
 using Xunit;
 
 namespace Tests
@@ -101,6 +102,16 @@ namespace Tests
         {
             var peer = new LprPeer(failAt);
             await Assert.ThrowsAsync<IOException>(() => Send(peer.Port, new byte[] { 1, 2, 3 }));
+        }
+
+        [Fact]
+        public async Task Send_FailsWhenTheJobEndsBeforeItsAnnouncedLength()
+        {
+            var peer = new LprPeer();
+            var sending = new LprSender.LprSender("127.0.0.1", peer.Port, networkOperationTimeoutInMiliSeconds: 5000)
+                .Send("alice", "queue1", "report.ps", "Report", new MemoryStream(new byte[] { 1, 2, 3 }), 10);
+            Assert.True(await sending.Before(TimeSpan.FromSeconds(10)));
+            await Assert.ThrowsAsync<IOException>(() => sending);
         }
 
         [Fact]

@@ -180,15 +180,20 @@ namespace Tests
         [Fact]
         public async Task ChangingThePortInTheConfigFile_MovesTheListener()
         {
+            var legacyPort = ManagementServerStandIn.FreePort();
             using (var server = new ManagementServerStandIn())
-            using (var service = new ReceivingService(server.Address).Start())
+            using (var service = new ReceivingService(server.Address, ("LegacyClientEnabled", "true"), ("LegacyClientPort", legacyPort.ToString())).Start())
             {
+                Assert.Contains($"Legacy Client server on address [127.0.0.1:{legacyPort}]", service.Log);
                 service.Settings["Port"] = ManagementServerStandIn.FreePort().ToString();
+                service.Settings["LegacyClientEnabled"] = "false";
                 service.WriteConfig();
                 ReceivingService.Until(() => service.Log.Contains($"server on address [127.0.0.1:{service.Port}]"));
 
                 await service.Send(pclJob);
                 ReceivingService.Until(() => Directory.GetFiles(Path.Combine(server.Folder, "tickets")).Length == 1);
+                // The legacy client, now disabled, no longer takes connections.
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", legacyPort));
             }
         }
     }

@@ -20,6 +20,13 @@ namespace DocumentStore
             var documentLock = locks.GetOrAdd(documentName, new Lock());
             lock (documentLock)
             {
+                // A lock that RemoveSharedLock dropped meanwhile guards nothing; the current one is
+                // taken instead.
+                if (locks.TryGetValue(documentName, out var current) == false || current != documentLock)
+                {
+                    AddSharedLock(documentName);
+                    return;
+                }
                 if (documentLock.LockedExclusively)
                     throw new InvalidOperationException("Document is already locked exclusively!");
                 documentLock.SharedLocks++;
@@ -56,6 +63,8 @@ namespace DocumentStore
             var lockObject = locks.GetOrAdd(documentName, new Lock());
             lock (lockObject)
             {
+                if (locks.TryGetValue(documentName, out var current) == false || current != lockObject)
+                    return AwaitExclusiveLock(documentName);
                 if (lockObject.AwaitingExclusiveLock != null)
                     return Task.FromResult(false);
                 lockObject.AwaitingExclusiveLock = new TaskCompletionSource<bool>();

@@ -1,3 +1,5 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace DocumentStore
 {
     using System;
@@ -35,15 +37,19 @@ namespace DocumentStore
                     logger.Error("Failed to run process [{0}].", command);
                     return new ProcessResult(false);
                 }
+                // Both pipes are read while the process runs, so a full pipe cannot block it.
+                var reading = process.StandardOutput.ReadToEndAsync();
+                var readingError = process.StandardError.ReadToEndAsync();
                 var exited = process.WaitForExit(processTimeout);
                 if (!exited)
                 {
                     logger.Error("Waiting for process timed out after [{0}]ms.", processTimeout);
+                    process.Kill();
                     return new ProcessResult(false);
                 }
                 var success = process.ExitCode == 0;
-                var output = process.StandardOutput.ReadToEnd();
-                var error = process.StandardError.ReadToEnd();
+                var output = reading.Result;
+                var error = readingError.Result;
                 if (!success)
                 {
                     logger.Error("Process [{0}] failed with exit code [{1}]. Output: [{2}] Error: [{3}]", command, process.ExitCode, output, error);

@@ -86,7 +86,7 @@ namespace DocumentStore
                 return new StreamWithClosingAction(new FileStream(
                     pathProvider.GetValidPath(documentPath),
                     overwrite
-                        ? FileMode.OpenOrCreate //If the file exists, it will be opened, otherwise created
+                        ? FileMode.Create //If the file exists, it will be overwritten, otherwise created
                         : FileMode.CreateNew, //An exception will be raised if the file specified by path exists
                     FileAccess.Write,
                     FileShare.Read,
@@ -247,7 +247,9 @@ namespace DocumentStore
                     options))
                 {
                     var document = new byte[file.Length];
-                    await file.ReadAsync(document, 0, document.Length).ConfigureAwait(false);
+                    int read, offset = 0;
+                    while (offset < document.Length && (read = await file.ReadAsync(document, offset, document.Length - offset).ConfigureAwait(false)) > 0)
+                        offset += read;
                     return document;
                 }
             }
@@ -305,10 +307,12 @@ namespace DocumentStore
             }
 
             logger.Debug($"[{originalPath}] Moving document [{originalDocument}] to [{newDocument}]");
+            var newDocumentLocked = false;
             try
             {
                 CreateFolderIfNecessary(newDocument, folderConnector != null);
                 locker.CreateSharedLock(newDocument);
+                newDocumentLocked = true;
                 File.Move(pathProvider.GetValidPath(originalDocument), pathProvider.GetValidPath(newDocument));
                 return true;
             }
@@ -324,7 +328,8 @@ namespace DocumentStore
             finally
             {
                 locker.RemoveLocks(originalDocument);
-                locker.RemoveSharedLock(newDocument);
+                if (newDocumentLocked)
+                    locker.RemoveSharedLock(newDocument);
             }
         }
 

@@ -139,8 +139,6 @@ namespace DocumentStore
                                                            // nothing.
                                                            stream.Position = 0;
                                                            webDavClient.Upload(uri.ToString(), stream, documentPath).Wait();
-                                                           //we need to close the stream so the following delete will delete the file, not just reduce the file size to 0
-                                                           workingFileStream.Close();
                                                        }
                                                        finally
                                                        {
@@ -148,6 +146,8 @@ namespace DocumentStore
                                                            // temp file are always released. The upload error
                                                            // still reaches whoever closes the stream.
                                                            locker.RemoveSharedLock(documentPath);
+                                                           //we need to close the stream so the following delete will delete the file, not just reduce the file size to 0
+                                                           workingFileStream.Close();
                                                            File.Delete(workingFileStream.Name);
                                                        }
                                                    });

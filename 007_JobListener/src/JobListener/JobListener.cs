@@ -82,8 +82,7 @@ namespace JobListener
             {
                 legacyClientListener = InitializeListener(receiveConfiguration.LegacyClientPort, legacyClient, receiveConfiguration.ListeningForJobsOnAddress);
             }
-            // Stays non-null from an earlier Start even if the legacy client is disabled later, so
-            // that listener is reused and its loop restarted.
+            // Stop clears it, so it is set only when this Start bound the legacy client.
             bool legacyClientBoundSuccessfully = legacyClientListener != null;
 
             if (lprBoundSuccessfully)
@@ -163,6 +162,8 @@ namespace JobListener
         private async void Run(TcpListener listener, Func<IHandler> createHandler, Action<IHandler> releaseHandler, string protocol)
         {
             logger.Info($"Listening for {protocol} jobs.");
+            // The signal of the Start that began this loop; a later Start replaces the field.
+            var stopSignal = this.stopSignal;
 
             while (true)
             {
@@ -171,7 +172,7 @@ namespace JobListener
                 {
                     // A fresh disk-space wait each iteration, so no connection is accepted while
                     // the job store reports no free space.
-                    Task diskSpaceTask = WaitIfNoFreeDiskSpaceAvailable(listener);
+                    Task diskSpaceTask = WaitIfNoFreeDiskSpaceAvailable(listener, stopSignal.Task);
 
                     // Checking the stop signal first lets Stop end the loop even while it waits
                     // for disk space.
@@ -215,9 +216,9 @@ namespace JobListener
 
         /// <summary>
         /// In case of enabled checking of free disk space in store
-        /// listener is stopped and restart again after delay of 30s.
+        /// listener is stopped and restart again after delay of 30s, unless it was stopped meanwhile.
         /// </summary>
-        private async Task WaitIfNoFreeDiskSpaceAvailable(TcpListener listener)
+        private async Task WaitIfNoFreeDiskSpaceAvailable(TcpListener listener, Task stopped)
         {
             // Checked only on servers; when space runs out the listener stops so clients are
             // refused instead of queued in the backlog.
@@ -232,7 +233,10 @@ namespace JobListener
                     await Task.Delay(TimeSpan.FromSeconds(30)).ConfigureAwait(false);
                 }
 
-                StartListening(listener);
+                if (!stopped.IsCompleted)
+                {
+                    StartListening(listener);
+                }
             }
         }
 
@@ -294,11 +298,15 @@ namespace JobListener
 
                     AddTaskToPending(processing.Receiving, jobId, protocol);
 
-                    await processing.Receiving.ConfigureAwait(false);
-
-                    // Skipped if receiving throws, leaving the faulted task in the set;
-                    // Task.WhenAll in Stop then completes faulted.
-                    RemoveTaskFromPending(processing.Receiving, jobId, protocol);
+                    try
+                    {
+                        await processing.Receiving.ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        // Also when receiving throws, so Stop does not wait on a faulted task.
+                        RemoveTaskFromPending(processing.Receiving, jobId, protocol);
+                    }
                 }
             }
             catch (Exception ex)
@@ -404,10 +412,10 @@ namespace JobListener
                 stopSignal?.TrySetResult(true);
                 lprListener?.Stop();
 
-                if (receiveConfiguration.LegacyClientEnabled)
-                {
-                    legacyClientListener?.Stop();
-                }
+                // Stopped whether or not the legacy client is still enabled, and cleared so that
+                // a later Start binds it only when it is.
+                legacyClientListener?.Stop();
+                legacyClientListener = null;
             }
             catch (Exception ex)
             {

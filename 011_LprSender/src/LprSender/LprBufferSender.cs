@@ -72,9 +72,19 @@ namespace LprSender
 
             // Queue, control file and data header must go in this order; each step waits for the
             // printer's zero acknowledgement.
-            await lprCommunicator.SendQueue(printJob).ConfigureAwait(false);
-            await lprCommunicator.SendControlFile(printJob).ConfigureAwait(false);
-            await lprCommunicator.BeginLprDataStream(printJob).ConfigureAwait(false);
+            try
+            {
+                await lprCommunicator.SendQueue(printJob).ConfigureAwait(false);
+                await lprCommunicator.SendControlFile(printJob).ConfigureAwait(false);
+                await lprCommunicator.BeginLprDataStream(printJob).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                outputStream.Close();
+                cancellationSource.Dispose();
+                tcpClient.Close();
+                throw;
+            }
         }
 
         private async Task Connect(CancellationToken cancellationToken)
@@ -89,12 +99,13 @@ namespace LprSender
 
             var connect = tcpClient.ConnectAsync(ipAddress, portNumber);
             // Connect races a delay, so either the timeout or caller cancellation ends the wait;
-            // the pending connect itself is not aborted.
+            // closing the client then aborts the pending connect.
             var cancel = Task.Delay(networkOperationTimeout, cancellationToken);
             var connectWithCancellation = Task.WhenAny(connect, cancel);
             var cq = await connectWithCancellation.ConfigureAwait(false);
             if (cq == cancel)
             {
+                tcpClient.Close();
                 throw new OperationCanceledException(
                     $"Cancelled when connecting to endpoint [{ipAddress}:{portNumber}]."
                     +
@@ -123,12 +134,18 @@ namespace LprSender
 
         public async Task Finalize(bool waitForResponse = false)
         {
-            await lprCommunicator.EndLprDataStream(printJob, waitForResponse).ConfigureAwait(false);
-            // Releases stream, linked token source and socket; not reached if ending the data
-            // stream throws.
-            outputStream?.Close();
-            printJob?.CancellationSource.Dispose();
-            tcpClient?.Close();
+            try
+            {
+                await lprCommunicator.EndLprDataStream(printJob, waitForResponse).ConfigureAwait(false);
+            }
+            finally
+            {
+                // Releases stream, linked token source and socket, also when ending the data
+                // stream throws.
+                outputStream?.Close();
+                printJob?.CancellationSource.Dispose();
+                tcpClient?.Close();
+            }
             logger.Debug($"Closing LPR connection [username = {printJob?.UserName}, queue = {printJob?.QueueName}, fileName = {printJob?.FileName}]");
         }
 

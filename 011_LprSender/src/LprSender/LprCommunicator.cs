@@ -56,8 +56,8 @@ namespace LprSender
                 var bytesRead = await reading.ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 totalBytesRead += bytesRead;
-                // An empty read before dataLength bytes arrived loops and reads again; a stream
-                // that never delivers enough data spins until the timeout cancels it.
+                // An empty read is the end of the input stream; before dataLength bytes arrived
+                // it fails the job, since the printer waits for the announced length.
                 if (bytesRead == 0)
                 {
                     if (totalBytesRead >= dataLength)
@@ -65,7 +65,7 @@ namespace LprSender
                         break;
                     }
 
-                    continue;
+                    throw new IOException($"Input stream ended after [{totalBytesRead}] of [{dataLength}] bytes.");
                 }
 
                 writing = outputStream.WriteAsync(buffers[activeBuffer], 0, bytesRead, cancellationToken);
