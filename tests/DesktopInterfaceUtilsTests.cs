@@ -128,6 +128,38 @@ namespace Tests
         }
 
         [Fact]
+        public async Task RestartRequest_RelaunchesTheClientOfTheSingleSession()
+        {
+            tracker.Add(@"D\alice");
+            var processes = new ProcessLauncher(tracker, 1, @"D\alice");
+            await Launcher(processes).LaunchDesktopInterfaces("ui.exe", killItFirst: true);
+            Assert.Single(processes.Launches);
+        }
+
+        /// <summary>Counts the connection checks that reach it.</summary>
+        private class CountingTracker : DesktopInterfaceTracker, IDesktopInterfaceTracker
+        {
+            public int Checks;
+            public new bool Contains(string nt4AccountName)
+            {
+                System.Threading.Interlocked.Increment(ref Checks);
+                return base.Contains(nt4AccountName);
+            }
+        }
+
+        [Fact]
+        public async Task ConnectionWaits_EndWithTheirTimeout()
+        {
+            var counting = new CountingTracker();
+            var processes = new ProcessLauncher(counting, 99, @"D\alice");
+            await new WindowsDesktopInterfaceLauncher(processes, counting, Settings()).LaunchDesktopInterfaces("ui.exe");
+            await Task.Delay(200);
+            var checks = counting.Checks;
+            await Task.Delay(500);
+            Assert.Equal(checks, counting.Checks);
+        }
+
+        [Fact]
         public async Task WindowsProcessLauncher_FindsNoSessionHere()
         {
             var processes = new WindowsProcessLauncher();

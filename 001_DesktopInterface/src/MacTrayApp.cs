@@ -20,8 +20,9 @@ namespace DesktopInterface
             // 20 is the status item length in points.
             statusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(20);
             statusItem.Title = title;
-            // The file stream opened here is never disposed in this code.
-            var nsImage = NSImage.FromStream(File.OpenRead(Path.Combine(NSBundle.MainBundle.ResourcePath, "Icon.icns")));
+            NSImage nsImage;
+            using (var icon = File.OpenRead(Path.Combine(NSBundle.MainBundle.ResourcePath, "Icon.icns")))
+                nsImage = NSImage.FromStream(icon);
             // Scales the icon to 16x16 points so it fits the height of the menu bar.
             nsImage.Size = new SizeF(16, 16);
             statusItem.Image = nsImage;

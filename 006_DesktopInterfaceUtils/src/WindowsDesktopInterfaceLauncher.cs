@@ -85,6 +85,9 @@ namespace DesktopInterfaceUtils
                 // With no session given this kills every process named DesktopInterface on the
                 // machine.
                 KillDesktopInterface();
+                // The killed client's session is launched again like one without a client.
+                sessionsWithoutDesktopInterface.AddRange(sessionsWithDesktopInterface);
+                sessionsWithDesktopInterface.Clear();
                 // Gives the killed process a short moment to exit before a new one is started.
                 await Task.Delay(100).ConfigureAwait(false);
             }
@@ -260,19 +263,21 @@ namespace DesktopInterfaceUtils
         }
 
         /// <summary>
-        /// Polls every 100 ms; on timeout the polling task keeps running in the background until
-        /// the connection appears.
+        /// Polls every 100 ms; on timeout the polling task ends at its next poll.
         /// </summary>
         private async Task<bool> IsDesktopInterfaceConnected(Func<bool> isConnected, TimeSpan timeout)
         {
+            var timedOut = false;
             var hasConnected = Task.Run(async () =>
             {
-                while (!isConnected()) await Task.Delay(100).ConfigureAwait(false);
+                while (!timedOut && !isConnected()) await Task.Delay(100).ConfigureAwait(false);
                 return true;
             });
 
             // Result is read only after Before reports completion, so it does not block.
-            return await hasConnected.Before(timeout).ConfigureAwait(false) && hasConnected.Result;
+            var connected = await hasConnected.Before(timeout).ConfigureAwait(false) && hasConnected.Result;
+            timedOut = true;
+            return connected;
         }
 
         /// <summary>

@@ -39,11 +39,14 @@ namespace DesktopInterfaceUtils
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
         private static extern bool OpenProcessToken(IntPtr h, Int32 acc, ref IntPtr phtok);
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool DuplicateTokenEx(IntPtr hExistingToken, Int32 dwDesiredAccess, ref SECURITY_ATTRIBUTES lpThreadAttributes, SECURITY_IMPERSONATION_LEVEL impersonationLevel, TOKEN_TYPE dwTokenType, ref IntPtr phNewToken);
 
         [DllImport("userenv.dll", SetLastError = true)]
         private static extern bool CreateEnvironmentBlock(out IntPtr lpEnvironment, IntPtr hToken, bool bInherit);
+
+        [DllImport("userenv.dll", SetLastError = true)]
+        private static extern bool DestroyEnvironmentBlock(IntPtr lpEnvironment);
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool CreateProcessAsUser(
@@ -80,9 +83,8 @@ namespace DesktopInterfaceUtils
             }
             finally
             {
-                // Runs even when duplication failed, so CloseHandle may get a zero handle and log
-                // a warning.
-                if (!CloseHandle(duplicateToken))
+                // A zero handle means duplication failed and there is nothing to close.
+                if (duplicateToken != IntPtr.Zero && !CloseHandle(duplicateToken))
                     logger.LogLastWin32Error("CloseHandle on duplicated token failed but continuing", LogLevel.Warn);
             }
 
@@ -117,6 +119,7 @@ namespace DesktopInterfaceUtils
                 catch (Exception ex)
                 {
                     logger.Error(ex, $"Unable to get username for the explorer process [{LogProcess(explorerProcess)}], skipping this session, native error code [{(ex as Win32Exception)?.NativeErrorCode}].");
+                    CloseHandle(explorerProcessToken);
                     continue;
                 }
 
@@ -136,6 +139,8 @@ namespace DesktopInterfaceUtils
                     logger.Debug($"Found new interactive session [{interactiveSession}].");
                     interactiveSessions.Add(interactiveSession);
                 }
+                else
+                    CloseHandle(explorerProcessToken);
             }
             logger.Trace("Found following interractive sessions: " + string.Join(",", interactiveSessions.Select(s => $@"[{s}]")) + ".");
             return interactiveSessions;
@@ -180,17 +185,30 @@ namespace DesktopInterfaceUtils
             // The working directory is the executable's own folder.
             if (!CreateProcessAsUser(duplicateToken, executablePath, string.Empty, ref sa, ref sa1, false, creationFlags, envBlock, Path.GetDirectoryName(executablePath), ref si, out var pi))
             {
+                // Read before logging, which may change it.
+                var lastError = Marshal.GetLastWin32Error();
                 logger.LogLastWin32Error("Unable to launch process");
                 // Error 740 means the executable needs elevation.
-                if (Marshal.GetLastWin32Error() == 740)
+                if (lastError == 740)
                     logger.Debug(@"Please check the installation as some elevated permissions is required to execute the binaries.");
+                DestroyEnvironmentBlock(envBlock);
                 return false;
             }
 
-            // Throws if the new process has already exited, which the caller catches and logs as a
-            // failed launch.
-            var launchedProcess = Process.GetProcessById(Convert.ToInt32(pi.dwProcessId));
-            launchedProcess.StartInfo.LoadUserProfile = true;
+            // The new process's handles and the environment block are not needed any more.
+            CloseHandle(pi.hThread);
+            CloseHandle(pi.hProcess);
+            DestroyEnvironmentBlock(envBlock);
+            try
+            {
+                var launchedProcess = Process.GetProcessById(Convert.ToInt32(pi.dwProcessId));
+                launchedProcess.StartInfo.LoadUserProfile = true;
+            }
+            catch (ArgumentException)
+            {
+                // The new process has already exited; it was launched all the same.
+                logger.Debug($"Launched process [{pi.dwProcessId}] has already exited.");
+            }
 
             return true;
         }

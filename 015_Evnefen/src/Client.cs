@@ -16,7 +16,7 @@ namespace Evnefen {
         int connectionAttempt;
 
         public override string ServerAddress { get; }
-        public override string ServerName => Session.RemotePeerName;
+        public override string ServerName => Session?.RemotePeerName;
 
         internal Client(
             IEvnefenContainer container,

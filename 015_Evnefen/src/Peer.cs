@@ -32,7 +32,7 @@ namespace Evnefen
         protected readonly IEvnefenContainer container;
         /// <summary>
         /// Pending outgoing requests keyed by correlation id; an entry is removed when its reply or
-        /// error arrives, or when sending the request fails.
+        /// error arrives, when sending the request fails, or at its timeout or disconnect.
         /// </summary>
         private readonly ConcurrentDictionary<int, TaskCompletionSource<Reply>> requests
             = new ConcurrentDictionary<int, TaskCompletionSource<Reply>>();
@@ -111,7 +111,7 @@ namespace Evnefen
                 logger.Log(level, exception, "[" + remotePeer + "] " + message);
                 if (exception is AggregateException aggregate)
                 {
-                    aggregate.Flatten();
+                    aggregate = aggregate.Flatten();
                     // Appends each inner exception's type and message so the remote peer sees the
                     // causes rather than only the aggregate wrapper.
                     message = aggregate.InnerExceptions.Aggregate(message,
@@ -280,6 +280,8 @@ namespace Evnefen
             var header = container.Serializer.Serialize(new MessageHeader(MessageType.Request, id, service));
             var request = new TaskCompletionSource<Reply>();
             requests[id] = request;
+            // The entry goes once the reply, the timeout or the disconnect comes, whichever is first.
+            Task.WhenAny(request.Task, timeout, disconnecting.Task).ContinueWith(_ => requests.TryRemove(id, out _));
             while (TryGetSession(remotePeer, out var session) && session != previous)
             {
                 var sending = session.TrySend(header, data);

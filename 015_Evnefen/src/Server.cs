@@ -12,10 +12,10 @@ namespace Evnefen
     class Server : Peer, IServer
     {
         /// <summary>
-        /// Returns the live key collection without taking connectionLock, so enumerating it can
-        /// race with sessions connecting or ending.
+        /// A copy of the keys taken under connectionLock, so enumerating it cannot race with
+        /// sessions connecting or ending.
         /// </summary>
-        public ICollection<string> Clients => sessions.Keys;
+        public ICollection<string> Clients { get { lock (connectionLock) return new List<string>(sessions.Keys); } }
         protected TimeSpan sessionLifeTime;
         protected Dictionary<string, ISession> sessions = new Dictionary<string, ISession>();
         protected readonly object connectionLock = new object();
