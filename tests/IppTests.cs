@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -101,6 +102,49 @@ namespace Tests
             Assert.Contains("1 - 99", text);
             Assert.Contains("image/urf", text);
             Assert.Contains("Tag : NoValue", text);
+        }
+
+        /// <summary>A stream that hands out at most three bytes a read, as a network stream may.</summary>
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
+        }
+
+        [Fact]
+        public void ResponseListingSeveralJobs_IsReadWholeFromAStreamThatTrickles()
+        {
+            byte[] JobGroup(int id) => new byte[] { 0x02, 0x21, 0, 6 }.Concat(Encoding.ASCII.GetBytes("job-id"))
+                .Concat(new byte[] { 0, 4 }).Concat(EndianParser.ConvertInt32ToBigEndian(id)).ToArray();
+            var response = new byte[] { 2, 0, 0, 0, 0, 0, 0, 1 }.Concat(JobGroup(1)).Concat(JobGroup(2)).Concat(new byte[] { 0x03 }).ToArray();
+
+            var parsed = IppMessage.Parse(new TrickleStream(response), isServerResponse: true);
+
+            Assert.Equal(StatusCode.SuccessfulOk, parsed.StatusCode);
+            Assert.Equal(new[] { 1, 2 }, parsed.JobAttributes.Attributes.Select(a => EndianParser.ParseInt32BigEndian(a.Values[0], 0)));
+        }
+
+        [Fact]
+        public void ClearedGroup_IsLeftOut_AndAMultiValuedCollectionMemberParsesBack()
+        {
+            var request = new IppMessage { VersionMajor = 2, OperationId = OperationId.PrintJob, RequestId = 1 };
+            var mediaCol = new IppCollection { Name = "media-col" };
+            mediaCol.Attributes.Add(new IppAttribute(IppTag.Keyword, "media-source", Utility.ConvertToByte("tray-1", "tray-2")));
+            request.AddCollection(IppTag.JobAttributesTag, mediaCol);
+            request.AddAttribute(IppTag.UnsupportedAttributesTag, new IppAttribute(IppTag.Keyword, "sides", Utility.ConvertToByte("one-sided")));
+            request.UnsupportedAttributes = null;
+
+            var parsed = RoundTrip(request, false);
+
+            Assert.Equal(new[] { IppTag.JobAttributesTag }, parsed.IppGroups.Keys.ToArray());
+            var member = Assert.Single(Assert.Single(parsed.JobAttributes.Collections).Attributes);
+            Assert.Equal(new[] { "tray-1", "tray-2" }, member.Values.Select(v => Encoding.ASCII.GetString(v)));
+        }
+
+        [Fact]
+        public void UserWithoutAPassword_IsFoundInASet()
+        {
+            Assert.Contains(new User { Username = "alice" }, new HashSet<User> { new User { Username = "alice" } });
         }
 
         private static IppMessageErrorType ParseError(params byte[] message) =>

@@ -1,3 +1,5 @@
+using System;
+using System.Text;
 using Parser;
 using Xunit;
 
@@ -31,6 +33,23 @@ namespace Tests
                          "Coverage:[2.0, 0.123, 0.0, 1.5, 0.25, 100.0]", page.ToString());
             page.Duplex = PageDuplex.None;
             Assert.Contains("Duplex:[False]", page.ToString());
+        }
+
+        [Fact]
+        public void PageProperties_GetTheParsersNamesAsStringBuilders()
+        {
+            var handle = ParserApi.ParserInit(ParserApi.FontPath, null, out _);
+            Assert.True(ParserApi.SetParam(handle, ParserParamType.Generic, "dpi", "150"));
+            var data = Encoding.ASCII.GetBytes("page 1\f");
+            ParserApi.ProcessData(handle, data, data.Length);
+            ParserApi.FlushData(handle);
+            var page = new PageProperties();
+
+            Assert.NotEqual(IntPtr.Zero, ParserApi.GetFirstPageProperties(handle, page));
+            ParserApi.ParserClose(handle);
+
+            Assert.IsType<StringBuilder>(page.PaperFormat);
+            Assert.Equal("A4", page.PaperFormat.ToString());
         }
     }
 }

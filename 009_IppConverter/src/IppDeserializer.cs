@@ -53,9 +53,9 @@ namespace IppConverter
         private static void ParseHeader(Stream stream, IppMessage message, bool isServerResponse)
         {
             var header = new byte[8];
-            // A single Read may return fewer than 8 bytes even when more data is on its way, and
-            // that case is reported as a message that is too short.
-            CheckMessageHeaderLength(stream.Read(header, 0, 8));
+            // A single Read may return fewer than 8 bytes even when more data is on its way, so
+            // the header is read until all 8 bytes are there.
+            ReadExactly(stream, header, 8);
 
             message.VersionMajor = header[0];
             message.VersionMinor = header[1];
@@ -86,21 +86,25 @@ namespace IppConverter
             {
                 if (IsAttributeGroup(tag))
                 {
-                    // A repeated operation, job, printer or unsupported group is rejected.
-                    // EvenNUmberSeparator is never recorded, so it may appear any number of times.
-                    if (AttributeGroupsParsed.Contains(tag))
+                    // A repeated operation or unsupported group is rejected. Job and printer
+                    // groups repeat in a response that lists several jobs or printers; their
+                    // attributes are added to the one group of their tag, in order.
+                    if (AttributeGroupsParsed.Contains(tag) && tag != IppTag.JobAttributesTag && tag != IppTag.PrinterAttributesTag)
                         throw new IppConverterException(
                             "IPP request contains one attribute group twice: " + tag,
                             IppMessageErrorType.MoreSameAttributeGroups);
 
-                    // The separator gets no entry in IppGroups, yet its attributes are still added
-                    // to IppGroups[tag]. That lookup throws KeyNotFoundException when the
-                    // separator opens a group.
+                    // The separator gets no entry in IppGroups, so attributes cannot follow it
+                    // before the first group.
                     if (tag != IppTag.EvenNUmberSeparator)
                     {
                         AttributeGroupsParsed.Add(tag);
                         CreateListForCorrectGroup(message, tag);
                     }
+                    else
+                        throw new IppConverterException(
+                            "IPP message contains top level tag different from attribute group",
+                            IppMessageErrorType.MissingAttributeGroupTag);
 
                     tag = ParseAttributeGroup(stream, tag, message);
                 }
@@ -117,13 +121,6 @@ namespace IppConverter
         {
             if (value == -1)
                 throw new IppConverterException("IPP message corrupted: unexpected end of stream",
-                    IppMessageErrorType.UnexpectedEndOfMessage);
-        }
-
-        private static void CheckMessageHeaderLength(int read)
-        {
-            if (read < 8)
-                throw new IppConverterException("IPP message is shorter than 8 bytes",
                     IppMessageErrorType.UnexpectedEndOfMessage);
         }
 
@@ -328,6 +325,12 @@ namespace IppConverter
                             Encoding.ASCII.GetString(attribute.Values[0]), attributeValue.Values);
                         ippCollection.Attributes.Add(finalAttribute);
                     }
+                }
+                else if (string.IsNullOrEmpty(attribute.Name) && attribute.Tag != IppTag.BegCollection && ippCollection.Attributes.Count > 0)
+                {
+                    // An additional value of the member before it, which has an empty name and no
+                    // memberAttrName of its own.
+                    ippCollection.Attributes[ippCollection.Attributes.Count - 1].Values.AddRange(attribute.Values);
                 }
                 else
                 {

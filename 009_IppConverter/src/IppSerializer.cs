@@ -42,6 +42,9 @@ namespace IppConverter
             foreach (IppTag ippTag in ipp.IppGroups.Keys)
             {
                 var group = ipp.IppGroups[ippTag];
+                // A group set to null is cleared and not written.
+                if (group == null)
+                    continue;
                 output.WriteByte((byte)ippTag);
 
                 WriteAttributesToStream(group.Attributes, output);

@@ -18,8 +18,8 @@ namespace IppCore
 
         public override int GetHashCode()
         {
-            // A null Username or Password makes this throw, although Equals accepts nulls.
-            return Username.GetHashCode() * 13 + Password.GetHashCode() * 29;
+            // A null Username or Password counts as 0, as Equals accepts nulls.
+            return (Username?.GetHashCode() ?? 0) * 13 + (Password?.GetHashCode() ?? 0) * 29;
         }
     }
 }

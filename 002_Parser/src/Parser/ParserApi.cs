@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -127,17 +128,17 @@ namespace Parser
         /// </summary>
         [DllImport(libraryName, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr GetFirstPageProperties(IntPtr handle,
-            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler")] out StringBuilder parserName,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler", MarshalCookie = "StringBuilder")] out StringBuilder parserName,
             out int pageNumber, out uint copies, out PageDuplex duplex,
-            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler")] out StringBuilder paperName,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler", MarshalCookie = "StringBuilder")] out StringBuilder paperName,
             out bool rendered, out int dpi, out uint bitmapSizex, out uint bitmapSizey, out bool colorSet, out bool color,
             out bool coverageValid, out double coverageC, out double coverageM, out double coverageY, out double coverageK, out double coverageGrey, out double coverageArea);
 
         [DllImport(libraryName, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr GetNextPageProperties(IntPtr handle, IntPtr page,
-            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler")] out StringBuilder parserName,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler", MarshalCookie = "StringBuilder")] out StringBuilder parserName,
             out int pageNumber, out uint copies, out PageDuplex duplex,
-            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler")] out StringBuilder paperName,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler", MarshalCookie = "StringBuilder")] out StringBuilder paperName,
             out bool rendered, out int dpi, out uint bitmapSizex, out uint bitmapSizey, out bool colorSet, out bool color,
             out bool coverageValid, out double coverageC, out double coverageM, out double coverageY, out double coverageK, out double coverageGrey, out double coverageArea);
 
@@ -153,8 +154,8 @@ namespace Parser
 
         [DllImport(libraryName, CallingConvention = CallingConvention.Cdecl)]
         private static extern void GetLibraryVersion(uint position,
-            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler")] out StringBuilder library,
-            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler")] out StringBuilder version);
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler", MarshalCookie = "StringBuilder")] out StringBuilder library,
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Parser.Utf8Marshaler", MarshalCookie = "StringBuilder")] out StringBuilder version);
 
         [DllImport(libraryName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void FreeStaticSharedData();
@@ -192,6 +193,13 @@ namespace Parser
     public class Utf8Marshaler : ICustomMarshaler
     {
         static Utf8Marshaler instance;
+        static Utf8Marshaler stringBuilderInstance;
+        private bool toStringBuilder;
+        /// <summary>
+        /// The copies made by MarshalManagedToNative; only these are freed, since the runtime also
+        /// cleans up out and return values, which the native side owns.
+        /// </summary>
+        private readonly ConcurrentDictionary<IntPtr, byte> allocated = new ConcurrentDictionary<IntPtr, byte>();
 
         public IntPtr MarshalManagedToNative(object managed)
         {
@@ -206,12 +214,13 @@ namespace Parser
             IntPtr ptr = Marshal.AllocHGlobal(bytes.Length + 1);
             Marshal.Copy(bytes, 0, ptr, bytes.Length);
             Marshal.WriteByte(ptr + bytes.Length, 0);
+            allocated.TryAdd(ptr, 0);
             return ptr;
         }
 
         /// <summary>
         /// nativeUtf8String must be non-zero and zero-terminated. The scan stops at the first zero
-        /// byte, and an empty string yields "".
+        /// byte, and an empty string yields "". An out StringBuilder parameter gets a StringBuilder.
         /// </summary>
         public object MarshalNativeToManaged(IntPtr nativeUtf8String)
         {
@@ -219,10 +228,15 @@ namespace Parser
             while (Marshal.ReadByte(nativeUtf8String, length) != 0) length++;
             byte[] bytes = new byte[length];
             Marshal.Copy(nativeUtf8String, bytes, 0, bytes.Length);
-            return Encoding.UTF8.GetString(bytes);
+            var text = Encoding.UTF8.GetString(bytes);
+            return toStringBuilder ? (object)new StringBuilder(text) : text;
         }
 
-        public void CleanUpNativeData(IntPtr nativeUtf8String) { }
+        public void CleanUpNativeData(IntPtr nativeUtf8String)
+        {
+            if (allocated.TryRemove(nativeUtf8String, out _))
+                Marshal.FreeHGlobal(nativeUtf8String);
+        }
         public void CleanUpManagedData(object managedString) { }
         /// <summary>
         /// -1 is the required value for a marshaler that handles reference types only.
@@ -231,8 +245,10 @@ namespace Parser
 
         public static ICustomMarshaler GetInstance(string cookie)
         {
-            // The cookie is ignored. A race may create a second instance, which does no harm
-            // because the marshaler holds no state.
+            // The cookie "StringBuilder" marks out StringBuilder parameters. A race may create a
+            // second instance, which does no harm because each frees only its own copies.
+            if (cookie == "StringBuilder")
+                return stringBuilderInstance ?? (stringBuilderInstance = new Utf8Marshaler { toStringBuilder = true });
             return instance ?? (instance = new Utf8Marshaler());
         }
     }

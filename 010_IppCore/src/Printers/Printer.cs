@@ -187,11 +187,11 @@ namespace IppCore.Printers
                new IppAttribute(IppTag.MimeMediaType, "document-format-default", new[] { DocumentFormatDefault }.ConvertToByte());
 
         /// <summary>
-        /// The wire name is spelled "document-format-prefered", matching the property name, and
-        /// clients look it up by that exact string.
+        /// The wire name is the standard "document-format-preferred", which clients look up by that
+        /// exact string.
         /// </summary>
         public IppAttribute DocumentFormatPreferedAttribute =>
-               new IppAttribute(IppTag.MimeMediaType, "document-format-prefered", new[] { DocumentFormatPrefered }.ConvertToByte());
+               new IppAttribute(IppTag.MimeMediaType, "document-format-preferred", new[] { DocumentFormatPrefered }.ConvertToByte());
 
         /// <summary>
         /// Sequence properties are converted directly; a null sequence is handed to the conversion

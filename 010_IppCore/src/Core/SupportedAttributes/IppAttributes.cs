@@ -52,7 +52,7 @@ namespace IppCore.Core.SupportedAttributes
         public const string CopiesDefault = "copies-default";
         public const string CopiesSupported = "copies-supported";
         public const string DocumentFormatDefault = "document-format-default";
-        public const string DocumentFormatPrefered = "document-format-prefered";
+        public const string DocumentFormatPrefered = "document-format-preferred";
         public const string DocumentFormatSupported = "document-format-supported";
         /// <summary>
         /// This has the same value as GeneratedNaturalLanguageSupported.

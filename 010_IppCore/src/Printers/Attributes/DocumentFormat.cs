@@ -9,14 +9,13 @@ namespace IppCore.Printers.Attributes
     {
         /// <summary>
         /// Public, mutable static list, so anything holding it sees later edits. Order is kept as
-        /// written, entries included.
+        /// written, each format once.
         /// </summary>
         public static List<string> DocumentFormatList = new List<string> { "text/plain",
                                                                              "application/pdf",
                                                                              "image/jpeg",
                                                                              "image/urf",
                                                                              "text/html",
-                                                                             "image/urf",
                                                                              "application/postscript", 
                                                                              "application/octet-stream" };
     }
