@@ -45,9 +45,12 @@ namespace Tests
             Directory.Delete(root, true);
         }
 
+        /// <summary>The options set on the job before its analysis, none by default.</summary>
+        protected FinishingOptions JobOptions;
+
         protected async Task<JobInfo> Analyze(string data, params JobLanguage[] languages)
         {
-            var jobInfo = new JobInfo { Id = Guid.NewGuid(), Size = data.Length, JobLanguages = languages.ToList() };
+            var jobInfo = new JobInfo { Id = Guid.NewGuid(), Size = data.Length, JobLanguages = languages.ToList(), FinishingOptions = JobOptions };
             var bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(data);
             using (var stream = store.Create(jobInfo.Id))
             {
@@ -94,6 +97,24 @@ namespace Tests
             Assert.Equal(2, jobInfo.Properties.PageCount);
             var format = Assert.Single(jobInfo.Properties.PaperFormats);
             Assert.Equal((210, 297, 2), (format.Size.Width, format.Size.Height, format.SheetCount));
+        }
+
+        [Fact]
+        public async Task PdfJob_WhoseOptionsSayOneSided_IsNotDuplexForItsPjlHeader()
+        {
+            JobOptions = new FinishingOptions(side: SideFinishingOption.Simplex);
+            var jobInfo = await Analyze("\x1B%-12345X@PJL SET DUPLEX=ON\r\n@PJL ENTER LANGUAGE=PDF\r\n" + Pdf(2), JobLanguage.PJL, JobLanguage.PDF);
+
+            Assert.False(jobInfo.Properties.IsDuplex);
+            Assert.Equal(2, Assert.Single(jobInfo.Properties.PaperFormats).SheetCount);
+        }
+
+        [Fact]
+        public async Task JobThatGhostscriptFailsOnHalfway_GetsNoPagesFromIt()
+        {
+            var jobInfo = await Analyze("%!PS\nshowpage\nundefinedcommand\nshowpage\n", JobLanguage.PDF);
+
+            Assert.Equal(0, jobInfo.Properties.PageCount);
         }
 
         [Fact]

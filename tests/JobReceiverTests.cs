@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Castle.Facilities.TypedFactory;
+using Castle.Windsor;
+using Common;
 using Configuration;
 using Contracts;
 using JobReceiver;
@@ -128,6 +131,41 @@ namespace Tests
             var page = runner.pages[0].Value.Single();
             Assert.Equal((2, true, true, PageColor.Color, 0.5, 0.25), (page.Copies, page.IsDuplex, page.ColorSet, page.Color, page.Coverage.C, page.Coverage.K));
             Assert.Equal((false, PageColor.BlackAndWhite), (runner.pages[1].Value[0].ColorSet, runner.pages[1].Value[0].Color));
+        }
+    }
+
+    public class JobReceiverTests
+    {
+        [Fact]
+        public async Task ASecondOfferOfAJob_WaitsForTheFirstAndEndsWithIt()
+        {
+            var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var settings = new ServiceSettings(new Dictionary<string, string>
+            {
+                ["Path"] = Path.Combine(root, "store"), ["SharedPath"] = Path.Combine(root, "shared"),
+                ["Port"] = ManagementServerStandIn.FreePort().ToString(), ["ServerAddress"] = $"http://127.0.0.1:{ManagementServerStandIn.FreePort()}/"
+            });
+            using (var container = new WindsorContainer())
+            {
+                container.AddFacility<TypedFactoryFacility>();
+                container.Install(new JobReceiverInstaller(), new JobReceiverService.ServiceInstaller(settings));
+                var receiver = container.Resolve<IJobReceiver>();
+                Assert.True(receiver.Start("", new Dictionary<string, string>()));
+
+                var jobInfo = new JobInfo { Id = Guid.NewGuid() };
+                var first = new JobProcessing(jobInfo);
+                var firstReceive = receiver.Receive(first);
+                var secondReceive = receiver.Receive(new JobProcessing(jobInfo));
+                Assert.False(await secondReceive.Before(TimeSpan.FromMilliseconds(200)));
+
+                first.ReceivingFailed();
+                Assert.False(await firstReceive);
+                Assert.True(await secondReceive.Before(TimeSpan.FromSeconds(5)));
+
+                receiver.StopProcessingJobs();
+                await receiver.StopReceivingJobs();
+            }
+            Directory.Delete(root, true);
         }
     }
 

@@ -227,8 +227,8 @@ namespace JobReceiver
             logger.Debug("Waiting for Ghost Script to exit.");
             gsProcess.WaitForExit();
 
-            // Only negative exit codes count as failure here.
-            if (gsProcess.ExitCode < 0)
+            // Ghostscript exits with a code other than 0 when it fails.
+            if (gsProcess.ExitCode != 0)
             {
                 throw new ApplicationException($"Failed to analyze job. Parser did not finish correctly. Exit code: [{gsProcess.ExitCode}].");
             }

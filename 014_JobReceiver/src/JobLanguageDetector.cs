@@ -80,6 +80,12 @@ namespace JobReceiver
 
             // Remove any leading 0 characters.
             var offset = data.TakeWhile(x => x == 0).Count();
+            // An empty job, or one of zero bytes only, has nothing to detect.
+            if (offset == data.Length)
+            {
+                languages.Add(defaultLanguage);
+                return languages;
+            }
 
             //Detect for printer job control language
             if (data[offset] == 0xCD && data[offset + 1] == 0xCA && data[offset + 2] == 0x10)
@@ -124,7 +130,7 @@ namespace JobReceiver
             {
                 // Reads the first four bytes little-endian from index 0, not from the offset, so
                 // leading zeros are not skipped for the zip signature check.
-                var commonProcessLanguage = BitConverter.ToInt32(data, 0);
+                var commonProcessLanguage = data.Length >= 4 ? BitConverter.ToInt32(data, 0) : 0;
 
                 /*Recheck if it's not compressed document, i.e. Xps (.xpsx), Office documents (.docx, .xlsx, .pptx)*/
                 if (commonProcessLanguage == xpsZipLocalFile ||

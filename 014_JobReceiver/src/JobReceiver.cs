@@ -210,6 +210,8 @@ namespace JobReceiver
                 // too. Otherwise the parallel limit would permanently shrink by one.
                 jobProcessingSemaphore.Release();
                 pendingJobProcessings.TryRemove(jobProcessing.JobId, out _);
+                // A second caller for this job waits on Processing, so it ends here as well.
+                jobProcessing.ProcessingFinished();
                 return stopProcessing.Task.IsCompleted; // return bool indicating whether func was aborted (true) or failed but completed (false)
             }
 

@@ -120,12 +120,11 @@ namespace JobReceiver
 
                 PaperSize paperSize = new PaperSize(paperFormat.Value[0].PaperWidth, paperFormat.Value[0].PaperHeight);
 
-                // Consecutive groups with the same size are merged into one PaperFormat. Its sheet
-                // count is then recomputed from all merged pages.
+                // Consecutive groups with the same size are merged into one PaperFormat. This
+                // group's own sheets are then added to its sheet count.
                 if (IsSameSizeAsLastPaperFormat(paperFormats, paperSize))
                 {
-                    // isDuplex is the flag accumulated over all groups so far, not just this one.
-                    AddGroupToLastPaperFormat(paperFormats, pageColor, paperFormat.Value, colorCoverage, isDuplex);
+                    AddGroupToLastPaperFormat(paperFormats, pageColor, paperFormat.Value, colorCoverage, numberOfSheets);
                 }
                 else
                 {
@@ -163,14 +162,13 @@ namespace JobReceiver
                 && paperFormats.Last().Size.Width == paperSize.Width;
         }
 
-        private static void AddGroupToLastPaperFormat(List<PaperFormat> paperFormats, PageColor color, List<Page> pagesPerFormat, ColorCoverage sumCoverage, bool isDuplex)
+        private static void AddGroupToLastPaperFormat(List<PaperFormat> paperFormats, PageColor color, List<Page> pagesPerFormat, ColorCoverage sumCoverage, double numberOfSheets)
         {
             PaperFormat lastPaperFormat = paperFormats.Last();
             lastPaperFormat.PageGroups.Add(new PageGroup(color, pagesPerFormat.Count, sumCoverage));
-            int pageGroupCount = lastPaperFormat.PageGroups.Sum(p => p.Count);
-            // For example, 5 duplex pages give ceil(5 / 2.0) = 3 sheets, and 5 simplex pages give
-            // 5 sheets.
-            lastPaperFormat.SheetCount = isDuplex ? (int)Math.Ceiling(pageGroupCount / 2.0) : pageGroupCount;
+            // For example, 5 duplex pages add ceil(2.5) = 3 sheets, and 5 simplex pages add 5
+            // sheets.
+            lastPaperFormat.SheetCount += (int)Math.Ceiling(numberOfSheets);
         }
 
         private void CreateDefaultJobProperties(JobInfo jobInfo)

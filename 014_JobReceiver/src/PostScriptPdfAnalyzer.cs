@@ -111,11 +111,11 @@ namespace JobReceiver
 
             if (jobInfo.FinishingOptions != null)
             {
-                // Options set on the job override parsed ones; the short-edge two-sided setting
-                // cancels a parsed duplex unless Side itself reports duplex.
+                // Options set on the job override parsed ones; a one-sided setting cancels a parsed
+                // duplex, and an unset one keeps it.
                 copiesCount = jobInfo.FinishingOptions.CopiesCount ?? copiesCount;
                 isDuplex = jobInfo.FinishingOptions.Side.IsDuplex() ||
-                                (isDuplex && jobInfo.FinishingOptions.Side != SideFinishingOption.DuplexShortEdge);
+                                (isDuplex && jobInfo.FinishingOptions.Side != SideFinishingOption.Simplex);
                 // ForceBw can only turn a job B/W, never back to colour.
                 isBWMarker = isBWMarker || jobInfo.FinishingOptions.ForceBw;
             }

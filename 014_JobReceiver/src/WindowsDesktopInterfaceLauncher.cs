@@ -59,6 +59,7 @@ namespace JobReceiver
             stopWatch.Start();
             logger.Debug($"Launching Desktop Interface from executable [{executablePath}], with [{configuration.UiLaunchAttempts}] attempts and timeout [{configuration.UiLaunchAttemptTimeout:g}] for each attempt per interactive session.");
             var interactiveSessions = processLauncher.GetInteractiveSessions();
+            var discoveredSessions = interactiveSessions;
             // Keeps one session per username, because the tracker knows connections by username
             // and two sessions of one user would look the same to it.
             interactiveSessions = interactiveSessions.GroupBy(session => session.Username).Select(group => group.First()).ToList();
@@ -96,8 +97,8 @@ namespace JobReceiver
             finally
             {
                 // Closes every explorer token, including those of sessions that were skipped as
-                // already connected.
-                interactiveSessions.ForEach(s => s.Dispose());
+                // already connected or as a user's further session.
+                discoveredSessions.ForEach(s => s.Dispose());
             }
             stopWatch.Stop();
             logger.Debug($"Finished attempt to launch Desktop Interfaces for all interactive sessions, duration [{stopWatch.Elapsed:g}]:" + Environment.NewLine
@@ -151,16 +152,18 @@ namespace JobReceiver
 
         private async Task<bool> IsDesktopInterfaceConnected(Func<bool> isConnected, TimeSpan timeout)
         {
-            // Polls every 100 ms. The loop has no exit of its own, so after a timeout it keeps
-            // running in the background until the interface connects.
+            // Polls every 100 ms; after a timeout the loop ends at its next poll.
+            var timedOut = false;
             var hasConnected = Task.Run(async () =>
             {
-                while (!isConnected.Invoke()) await Task.Delay(100).ConfigureAwait(false);
+                while (!timedOut && !isConnected.Invoke()) await Task.Delay(100).ConfigureAwait(false);
                 return true;
             });
                 
             // Result is read only when Before reports success, so it does not block.
-            return await hasConnected.Before(timeout).ConfigureAwait(false) && hasConnected.Result;
+            var connected = await hasConnected.Before(timeout).ConfigureAwait(false) && hasConnected.Result;
+            timedOut = true;
+            return connected;
         }
 
         public bool StartChecker(string path)

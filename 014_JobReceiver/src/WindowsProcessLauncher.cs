@@ -77,13 +77,14 @@ namespace JobReceiver
             TokenImpersonation
         }
         /// <summary>
-        /// No SetLastError here, so LogLastWin32Error after a failed duplication can report an
-        /// error code left over from an earlier call.
+        /// SetLastError lets LogLastWin32Error after a failed duplication report its own error code.
         /// </summary>
-        [DllImport("advapi32.dll", EntryPoint = "DuplicateTokenEx")]
+        [DllImport("advapi32.dll", EntryPoint = "DuplicateTokenEx", SetLastError = true)]
         private static extern bool DuplicateTokenEx(IntPtr hExistingToken, Int32 dwDesiredAccess, ref SECURITY_ATTRIBUTES lpThreadAttributes, SECURITY_IMPERSONATION_LEVEL impersonationLevel, TOKEN_TYPE dwTokenType, ref IntPtr phNewToken);
         [DllImport("userenv.dll", EntryPoint = "CreateEnvironmentBlock", SetLastError = true)]
         private static extern bool CreateEnvironmentBlock(out IntPtr lpEnvironment, IntPtr hToken, bool bInherit);
+        [DllImport("userenv.dll", EntryPoint = "DestroyEnvironmentBlock", SetLastError = true)]
+        private static extern bool DestroyEnvironmentBlock(IntPtr lpEnvironment);
         [StructLayout(LayoutKind.Sequential)]
         private struct STARTUPINFO
         {
@@ -135,8 +136,7 @@ namespace JobReceiver
     
         public bool TryLaunchProcessInInteractiveSession(IUserSession session, string executablePath)
         {
-            // Starts at zero so the finally block always has a value to close, even when
-            // duplication fails before assigning it.
+            // Stays zero when duplication fails, and the finally block then has nothing to close.
             var duplicateToken = IntPtr.Zero;
             try
             {
@@ -148,9 +148,9 @@ namespace JobReceiver
             }
             finally
             {
-                // Runs on every path, including when duplication failed and the handle is still
-                // zero; a failed close is only logged so the launch result is kept.
-                if (!CloseHandle(duplicateToken))
+                // Runs on every path that duplicated a token; a failed close is only logged so the
+                // launch result is kept.
+                if (duplicateToken != IntPtr.Zero && !CloseHandle(duplicateToken))
                     logger.LogLastWin32Error("CloseHandle on duplicated token failed but continuing", LogLevel.Warn);
             }
 
@@ -182,13 +182,13 @@ namespace JobReceiver
                 string username;
                 try
                 {
-                    // A failure here skips the session, but the token opened above is neither
-                    // stored nor closed on this path.
+                    // A failure here skips the session and closes the token opened above.
                     username = new WindowsIdentity(processHandle).Name;
                 }
                 catch (Exception e)
                 {
                     logger.Error(e, $"Unable to get username for the explorer process [{LogProcess(explorerProcess)}], skipping this session, native error code [{(e as Win32Exception)?.NativeErrorCode}].");
+                    CloseHandle(processHandle);
                     continue;
                 }
 
@@ -197,9 +197,9 @@ namespace JobReceiver
                 // skipped.
                 var osVersionAboveWinXp = Environment.OSVersion.Version.Major > 5; // Windows XP is version 5 series，Windows Server 2003 too.
                 var osVersionIsXp = Environment.OSVersion.Version.Major == 5;
-                // A session filtered out here also leaves its opened token unclosed, since only
-                // sessions added to the list are disposed later.
-                if (!(osVersionAboveWinXp && explorerProcess.SessionId > 0 || osVersionIsXp)) continue; // SessionId = 0 is OS Reservsed SessionId
+                // A session filtered out here has its opened token closed, since only sessions
+                // added to the list are disposed later.
+                if (!(osVersionAboveWinXp && explorerProcess.SessionId > 0 || osVersionIsXp)) { CloseHandle(processHandle); continue; } // SessionId = 0 is OS Reservsed SessionId
 
                 // https://docs.microsoft.com/en-us/windows/win32/services/interactive-services
                 // https://stackoverflow.com/questions/35967135/winsta0default-icon-not-showing-when-running-process-from-windows-service
@@ -260,17 +260,30 @@ namespace JobReceiver
                     ref threadAttributes, false, creationFlagsNative, environmentBlock, Path.GetDirectoryName(executablePath), ref startupInfo,
                     out var processInformation))
             {
+                // Read before logging, which may change it.
+                var lastError = Marshal.GetLastWin32Error();
                 logger.LogLastWin32Error("Unable to launch process");
                 // Error 740 means the operation requires elevation, usually because the executable
                 // asks for admin rights.
-                if (Marshal.GetLastWin32Error() == 740) logger.Debug("Please check the installation as some elevated permissions is required to execute the binaries.");
+                if (lastError == 740) logger.Debug("Please check the installation as some elevated permissions is required to execute the binaries.");
+                DestroyEnvironmentBlock(environmentBlock);
                 return false;
             }
 
-            // Throws if the new process has already exited; the caller's catch turns that into a
-            // failed attempt.
-            var process = Process.GetProcessById(Convert.ToInt32(processInformation.dwProcessId));
-            process.StartInfo.LoadUserProfile = true;
+            // The new process's handles and the environment block are not needed any more.
+            CloseHandle(processInformation.hThread);
+            CloseHandle(processInformation.hProcess);
+            DestroyEnvironmentBlock(environmentBlock);
+            try
+            {
+                var process = Process.GetProcessById(Convert.ToInt32(processInformation.dwProcessId));
+                process.StartInfo.LoadUserProfile = true;
+            }
+            catch (ArgumentException)
+            {
+                // The new process has already exited; it was launched all the same.
+                logger.Debug($"Launched process [{processInformation.dwProcessId}] has already exited.");
+            }
 
             return true;
         }
