@@ -181,7 +181,7 @@ namespace Parser
                 out page.IsColorSet, out page.IsColor, out page.IsCoverageValid, out page.C, out page.M, out page.Y, out page.K, out page.Grey, out page.Area);
         }
 
-        public static string GetGhostScritpInfo()
+        public static string GetGhostScriptInfo()
         {
             // Position 0 selects the entry reported here. The result has the form "library
             // vversion".
