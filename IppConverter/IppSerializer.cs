@@ -48,7 +48,7 @@ namespace IppConverter
                 output.WriteByte((byte)ippTag);
 
                 WriteAttributesToStream(group.Attributes, output);
-                WriteIppCollestionsToStream(group.Collections, output, true);
+                WriteIppCollectionsToStream(group.Collections, output, true);
             }
 
             output.WriteByte((byte)IppTag.EndOfAttributesTag);
@@ -94,7 +94,7 @@ namespace IppConverter
             }
         }
 
-        private void WriteIppCollestionsToStream(IEnumerable<IppCollection> ippCollections, Stream output,
+        private void WriteIppCollectionsToStream(IEnumerable<IppCollection> ippCollections, Stream output,
             bool isTopLevel)
         {
             // Collections sharing a name are written together, so on the wire they look like a
@@ -126,7 +126,7 @@ namespace IppConverter
                         WriteIppAttributeToStream(modifiedAttribute, output);
                     }
 
-                    WriteIppCollestionsToStream(ippCollection.IppCollections, output, false);
+                    WriteIppCollectionsToStream(ippCollection.IppCollections, output, false);
 
                     var endCollAttr = new IppAttribute(IppTag.EndCollection, "", new List<byte[]>());
                     WriteIppAttributeToStream(endCollAttr, output);
