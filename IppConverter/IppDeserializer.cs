@@ -96,7 +96,7 @@ namespace IppConverter
 
                     // The separator gets no entry in IppGroups, so attributes cannot follow it
                     // before the first group.
-                    if (tag != IppTag.EvenNUmberSeparator)
+                    if (tag != IppTag.EvenNumberSeparator)
                     {
                         AttributeGroupsParsed.Add(tag);
                         CreateListForCorrectGroup(message, tag);
@@ -165,7 +165,7 @@ namespace IppConverter
                 case IppTag.EndOfAttributesTag:
                 case IppTag.PrinterAttributesTag:
                 case IppTag.UnsupportedAttributesTag:
-                case IppTag.EvenNUmberSeparator:
+                case IppTag.EvenNumberSeparator:
                     return true;
                 default:
                     return false;
@@ -181,7 +181,7 @@ namespace IppConverter
         /// <returns>nextUnparsedTag</returns>
         private IppTag ParseAttributeGroup(Stream stream, IppTag tag, IppMessage message)
         {
-            // Unknown tag bytes come back as EvenNUmberSeparator, which the loop condition treats
+            // Unknown tag bytes come back as EvenNumberSeparator, which the loop condition treats
             // as a value tag, so unknown value types are read like ordinary attributes.
             var nextTag = GetNextTag(stream);
             IppAttribute singleAttribute = null;
@@ -191,7 +191,7 @@ namespace IppConverter
 
             // The group ends at the next group tag or at end-of-attributes; that tag has already
             // been read, so it is returned to the caller.
-            while (!IsAttributeGroup(nextTag) || nextTag == IppTag.EvenNUmberSeparator)
+            while (!IsAttributeGroup(nextTag) || nextTag == IppTag.EvenNumberSeparator)
             {
                 var newPart = ParseAttribute(stream, nextTag);
 
@@ -237,7 +237,7 @@ namespace IppConverter
             CheckUnexpectedEndOfStream(nextTag);
 
             if (!Enum.IsDefined(typeof(IppTag), (byte) nextTag))
-                return IppTag.EvenNUmberSeparator;
+                return IppTag.EvenNumberSeparator;
 
             return (IppTag) (byte) nextTag;
         }

@@ -5,7 +5,7 @@ namespace IppCore.Printers.Attributes
     /// </summary>
     public class MultipleDocumentHandling
     {
-        public readonly string SeparateDocumentsColatedcopies = "separate-documents-collated-copies";
-        public readonly string SeparateDocumentsUnColatedcopies = "separate-documents-uncollated-copies";
+        public readonly string SeparateDocumentsCollatedCopies = "separate-documents-collated-copies";
+        public readonly string SeparateDocumentsUncollatedCopies = "separate-documents-uncollated-copies";
     }
 }

@@ -13,7 +13,7 @@ namespace IppCore.Core
         /// 0x00 is no group of its own; IppConverter's deserializer also reads tag bytes it does
         /// not know as this separator.
         /// </summary>
-        EvenNUmberSeparator = 0x00,
+        EvenNumberSeparator = 0x00,
         OperationAttributesTag = 0x01,
         /// <summary>
         /// Group delimiter tags from 0x00 to 0x0F start an attribute group. EndOfAttributesTag ends

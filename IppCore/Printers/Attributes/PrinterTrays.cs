@@ -6,6 +6,6 @@ namespace IppCore.Printers.Attributes
     public class PrinterTrays
     {
         public readonly string InputTrayDefault = "type=other;mediafeed=33020;mediaxfeed=48260;maxcapacity=100;level=-3;status=5;name=auto;";
-        public readonly string OutputTraydefault = "type=removableBin;maxcapacity=500;remaining=-3;status=5;name=auto;stackingorder=firstToLast;pagedelivery=faceDown;";
+        public readonly string OutputTrayDefault = "type=removableBin;maxcapacity=500;remaining=-3;status=5;name=auto;stackingorder=firstToLast;pagedelivery=faceDown;";
     }
 }

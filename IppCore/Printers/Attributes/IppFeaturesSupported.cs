@@ -10,7 +10,7 @@ namespace IppCore.Printers.Attributes
         public const string None = "none";
         public const string JobSave = "job-save";
         public const string PageOverrides = "page-overrides";
-        public const string PrrofPrint = "proof-print";
+        public const string ProofPrint = "proof-print";
         public const string SubscriptionObject = "subscription-object";
     }
 }
