@@ -73,7 +73,7 @@ namespace Tests
         }
 
         private static Task Send(int port, byte[] job) =>
-            new LprSender.LprSender("127.0.0.1", port, networkOperationTimeoutInMiliSeconds: 5000)
+            new LprSender.LprSender("127.0.0.1", port, networkOperationTimeoutInMilliseconds: 5000)
                 .Send("alice", "queue1", "report.ps", "Report", new MemoryStream(job), job.Length);
 
         [Fact]
@@ -108,7 +108,7 @@ namespace Tests
         public async Task Send_FailsWhenTheJobEndsBeforeItsAnnouncedLength()
         {
             var peer = new LprPeer();
-            var sending = new LprSender.LprSender("127.0.0.1", peer.Port, networkOperationTimeoutInMiliSeconds: 5000)
+            var sending = new LprSender.LprSender("127.0.0.1", peer.Port, networkOperationTimeoutInMilliseconds: 5000)
                 .Send("alice", "queue1", "report.ps", "Report", new MemoryStream(new byte[] { 1, 2, 3 }), 10);
             Assert.True(await sending.Before(TimeSpan.FromSeconds(10)));
             await Assert.ThrowsAsync<IOException>(() => sending);

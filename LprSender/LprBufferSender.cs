@@ -31,7 +31,7 @@ namespace LprSender
         private TcpClient tcpClient;
 
         public LprBufferSender(string serverAddress, int portNumber = 515, Encoding encoding = null,
-            double networkOperationTimeoutInMiliSeconds = 30000, int connectionLingerTimeout = 0, int sendBufferSize = 65536)
+            double networkOperationTimeoutInMilliseconds = 30000, int connectionLingerTimeout = 0, int sendBufferSize = 65536)
         {
             string hostName;
             // A literal address is used as is; anything else is resolved through DNS and also
@@ -50,7 +50,7 @@ namespace LprSender
             this.portNumber = portNumber;
             this.connectionLingerTimeout = connectionLingerTimeout;
             encoding = encoding ?? Encoding.UTF8;
-            networkOperationTimeout = TimeSpan.FromMilliseconds(networkOperationTimeoutInMiliSeconds);
+            networkOperationTimeout = TimeSpan.FromMilliseconds(networkOperationTimeoutInMilliseconds);
             lprCommunicator = new LprCommunicator(hostName, encoding, networkOperationTimeout, sendBufferSize);
         }
 

@@ -14,9 +14,9 @@ namespace LprSender
         private readonly LprBufferSender lprBufferSender;
 
         public LprSender(string serverAddress, int portNumber = 515, Encoding encoding = null,
-            double networkOperationTimeoutInMiliSeconds = 30000, int connectionLingerTimeout = 0, int sendBufferSize = 65536)
+            double networkOperationTimeoutInMilliseconds = 30000, int connectionLingerTimeout = 0, int sendBufferSize = 65536)
         {
-            lprBufferSender = new LprBufferSender(serverAddress,portNumber,encoding,networkOperationTimeoutInMiliSeconds,connectionLingerTimeout,sendBufferSize);
+            lprBufferSender = new LprBufferSender(serverAddress,portNumber,encoding,networkOperationTimeoutInMilliseconds,connectionLingerTimeout,sendBufferSize);
         }
 
         public Task Send(string userName, string queueName, string fileName, string title, FileStream jobData)
