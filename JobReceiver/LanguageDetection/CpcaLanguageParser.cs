@@ -176,7 +176,7 @@ namespace JobReceiver.LanguageDetection
 
         private int ToInt(byte b)
         {
-            return (int)b & 0xFF;
+            return b & 0xFF;
         }
     }
 }
